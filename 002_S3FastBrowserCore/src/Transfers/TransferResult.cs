@@ -1,0 +1,11 @@
+using System.Buffers;
+using System.Security.Cryptography;
+using System.Threading.Channels;
+using S3FastBrowser.Core.Models;
+
+namespace S3FastBrowser.Core.Transfers;
+
+/// <summary>
+/// Result of a transfer after its integrity check.
+/// </summary>
+public sealed record TransferResult(VerificationState Verification, string? Detail = null);
