@@ -34,10 +34,10 @@ namespace S3FastBrowser.Core.Copilot
         public const int MaxValueLength = 100;
 
         /// <summary>
-        /// Describes <paramref name="url"/> through <paramref name="session"/> and, when <paramref name="sendSampleRows"/> is set,
+        /// Describes <paramref name="url"/> through <paramref name="session"/> and, when <paramref name="sampleRows"/> is set,
         /// reads its first rows.
         /// </summary>
-        public static SqlCopilotContext Build(DuckDbSession session, string reader, string url, bool sendSampleRows, CancellationToken ct)
+        public static SqlCopilotContext Build(DuckDbSession session, string reader, string url, bool sampleRows, CancellationToken ct)
         {
             var from = reader + "(" + QuerySql.Literal(url) + ")";
 
@@ -54,20 +54,20 @@ namespace S3FastBrowser.Core.Copilot
             // With 250 columns the first 200 are kept and OmittedColumns is 50.
             var columns = all.Count > MaxColumns ? all.GetRange(0, MaxColumns) : all;
 
-            IReadOnlyList<string[]>? sampleRows = null;
+            IReadOnlyList<string[]>? samples = null;
             // A file with no columns gets no sample query, so SampleRows stays null and the prompt
             // has no sample section.
-            if (sendSampleRows && columns.Count > 0)
+            if (sampleRows && columns.Count > 0)
             {
                 // The same columns the schema lists, so the values of a sample row line up with that schema.
                 var select = columns.Count == all.Count ? "*" : string.Join(", ", columns.Select(c => QuerySql.Identifier(c.Name)));
                 // The LIMIT and the row cap of Execute both use MaxSampleRows, so at most five
                 // rows come back.
                 var sampled = session.Execute($"SELECT {select} FROM {from} LIMIT {MaxSampleRows}", MaxSampleRows, ct);
-                sampleRows = sampled.Rows.Select(row => row.Select(Truncate).ToArray()).ToList();
+                samples = sampled.Rows.Select(row => row.Select(Truncate).ToArray()).ToList();
             }
 
-            return new SqlCopilotContext(reader, url, columns, all.Count - columns.Count, sampleRows);
+            return new SqlCopilotContext(reader, url, columns, all.Count - columns.Count, samples);
         }
 
         private static int IndexOf(IReadOnlyList<QueryColumn> columns, string name, int fallback)

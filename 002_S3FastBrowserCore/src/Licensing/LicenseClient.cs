@@ -27,7 +27,7 @@ public sealed class LicenseClient(HttpClient http, string siteUrl, TimeSpan? tim
     private readonly TimeSpan _timeout = timeout ?? DefaultTimeout;
     private readonly TimeSpan _trialTimeout = trialTimeout ?? DefaultTrialTimeout;
 
-    public string ProductPageUrl(string language) => $"{SiteUrl}/{language}/products/{LicenseVerifier.Product}";
+    public string ProductPageUrl(string language) => $"{SiteUrl}/{language}/products/{LicenseKey.Product}";
 
     public string RecoverPageUrl(string language) => $"{SiteUrl}/{language}/license";
 
@@ -44,7 +44,7 @@ public sealed class LicenseClient(HttpClient http, string siteUrl, TimeSpan? tim
         cts.CancelAfter(_trialTimeout);
         try
         {
-            var body = new { product = LicenseVerifier.Product, machine, locale, version };
+            var body = new { product = LicenseKey.Product, machine, locale, version };
             using var response = await http.PostAsJsonAsync($"{SiteUrl}/api/license/trial", body, cts.Token).ConfigureAwait(false);
             // Every 5xx is treated as a server outage, so the user may try again, unlike the
             // Failed result for other statuses.

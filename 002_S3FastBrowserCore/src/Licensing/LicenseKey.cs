@@ -76,7 +76,7 @@ public static class LicenseKey
         if (!IsAcceptedProduct(payload.Product)) return new(LicenseStatus.WrongProduct, payload);
         if (!payload.Live && !acceptTestKeys) return new(LicenseStatus.TestKeyNotAccepted, payload);
         // A key whose expiry equals now already counts as Expired.
-        return new(payload.ExpiresAt <= now ? LicenseStatus.Expired : LicenseStatus.Ok, payload);
+        return new(payload.ExpiresAt <= now ? LicenseStatus.Expired : LicenseStatus.Valid, payload);
     }
 
     private static bool Verify(byte[] body, byte[] signature, string publicKeyHex)

@@ -130,7 +130,7 @@ public sealed class LicenseManager
 
             var version = UpdateChecker.CurrentVersion.ToString(3);
             var trial = await _client.RequestTrialAsync(machine, Loc.Language, version, ct).ConfigureAwait(false);
-            if (trial.Outcome != TrialOutcome.Ok)
+            if (trial.Outcome != TrialOutcome.Issued)
                 return new(TrialStartStatus.Failed, trial.Outcome);
 
             var key = LicenseKey.Normalize(trial.Key);
@@ -151,7 +151,7 @@ public sealed class LicenseManager
                 return new(TrialStartStatus.Ended, trial.Outcome, trial.Started);
             }
 
-            // Odgovor je Ok, ali njegov sadržaj nije probna licenca: ne preuzima se.
+            // Odgovor je Issued, ali njegov sadržaj nije probna licenca: ne preuzima se.
             return new(TrialStartStatus.Failed, TrialOutcome.Failed);
         }
         finally { _refreshLock.Release(); }
@@ -248,7 +248,7 @@ public sealed class LicenseManager
         {
             var result = await _client.RefreshAsync(key, ct).ConfigureAwait(false);
             var outcome = result.Outcome;
-            if (outcome == RefreshOutcome.Ok)
+            if (outcome == RefreshOutcome.Renewed)
             {
                 // Vraćeni ključ mora biti valjan; inače se obnova smatra neuspjelom.
                 var refreshed = LicenseKey.Normalize(result.Key);
@@ -259,7 +259,7 @@ public sealed class LicenseManager
             // If the key changed while the request was running, a failed outcome is not recorded,
             // so it cannot be charged against the new key. A successful refresh still replaces the
             // key.
-            if (key == _state.Key || outcome == RefreshOutcome.Ok)   // Ishod za u međuvremenu promijenjen ključ se ne bilježi
+            if (key == _state.Key || outcome == RefreshOutcome.Renewed)   // Ishod za u međuvremenu promijenjen ključ se ne bilježi
             {
                 _state.LastRefreshAttempt = _time.GetUtcNow();
                 _state.LastRefreshResult = outcome;

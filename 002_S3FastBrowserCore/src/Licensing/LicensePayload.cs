@@ -16,5 +16,5 @@ public sealed record LicensePayload(
     public bool IsTrial => Id.StartsWith("TRIAL-", StringComparison.Ordinal);
 
     /// <summary>A chave foi emitida para a Suite.</summary>
-    public bool IsSuite => Product == LicenseVerifier.SuiteProduct;
+    public bool IsSuite => Product == LicenseKey.SuiteProduct;
 }

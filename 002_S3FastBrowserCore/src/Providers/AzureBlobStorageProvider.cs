@@ -273,7 +273,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
 
         var prefix = directory.DirectoryPrefix;
         var container = Container(directory.Container);
-        await foreach (var page in container.GetBlobsByHierarchyAsync(delimiter: "/", prefix: prefix, cancellationToken: ct)
+        await foreach (var page in container.GetBlobsByHierarchyAsync(traits: BlobTraits.None, states: BlobStates.None, delimiter: "/", prefix: prefix, cancellationToken: ct)
             .AsPages(pageSizeHint: 5000).ConfigureAwait(false))
         {
             var items = new List<StorageItem>(page.Values.Count);
@@ -314,7 +314,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
         // Without a delimiter this returns every blob under the prefix at all depths, placeholders
         // included.
         await foreach (var blob in Container(directory.Container)
-            .GetBlobsAsync(prefix: directory.DirectoryPrefix, cancellationToken: ct).ConfigureAwait(false))
+            .GetBlobsAsync(traits: BlobTraits.None, states: BlobStates.None, prefix: directory.DirectoryPrefix, cancellationToken: ct).ConfigureAwait(false))
             yield return ToItem(directory.Container, blob);
     }
 
@@ -327,7 +327,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
             // A directory exists only if at least one blob carries its prefix, so one page of size
             // one decides it; an empty listing and a listing with no pages both give null.
             await foreach (var page in Container(path.Container)
-                .GetBlobsAsync(prefix: path.DirectoryPrefix, cancellationToken: ct).AsPages(pageSizeHint: 1).ConfigureAwait(false))
+                .GetBlobsAsync(traits: BlobTraits.None, states: BlobStates.None, prefix: path.DirectoryPrefix, cancellationToken: ct).AsPages(pageSizeHint: 1).ConfigureAwait(false))
                 return page.Values.Count > 0
                     ? StorageItem.Directory(path)
                     : null;

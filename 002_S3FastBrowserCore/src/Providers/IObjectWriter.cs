@@ -6,13 +6,13 @@ namespace S3FastBrowser.Core.Providers;
 public interface IObjectWriter : IAsyncDisposable
 {
     /// <summary>Durable state used to resume the write later.</summary>
-    string ResumeToken { get; }
+    string? ResumeToken { get; }
 
     /// <summary>Whether <see cref="TryReadBackAsync"/> can be used.</summary>
     bool CanReadBack { get; }
 
     /// <summary>Parts already written by an earlier session.</summary>
-    Task<IReadOnlyDictionary<int, byte[]>> GetExistingPartsAsync(CancellationToken ct);
+    Task<IReadOnlyDictionary<int, byte[]?>?> GetExistingPartsAsync(CancellationToken ct);
 
     /// <summary>Re-reads an already-written range from the destination into
     /// <paramref name="buffer"/>, returning false when that range does not exist.</summary>
@@ -24,13 +24,13 @@ public interface IObjectWriter : IAsyncDisposable
 
     /// <summary>Writes one part at its absolute offset and reports cumulative bytes within
     /// this request.</summary>
-    Task WritePartAsync(int partNumber, long offset, ReadOnlyMemory<byte> data, byte[] partMd5, Action<long> progress, CancellationToken ct);
+    Task WritePartAsync(int partNumber, long offset, ReadOnlyMemory<byte> data, byte[]? partMd5, Action<long>? progress, CancellationToken ct);
 
     /// <summary>
     /// Takes the digest of the whole object so the finished write can be checked against the
     /// source.
     /// </summary>
-    Task<WriteResult> CompleteAsync(byte[] fullMd5, CancellationToken ct);
+    Task<WriteResult> CompleteAsync(byte[]? fullMd5, CancellationToken ct);
     /// <summary>
     /// Ends the write without completing it, unlike SuspendAsync, which keeps state for a later
     /// resume.

@@ -13,19 +13,19 @@ public interface IStorageProvider : IDisposable
     bool SupportsContainerCreation { get; }
 
     string FormatPath(StoragePath path);
-    StoragePath ParsePath(string text);
+    StoragePath? ParsePath(string text);
 
     Task TestAsync(CancellationToken ct);
     /// <summary>Lists one directory's immediate children.</summary>
     IAsyncEnumerable<IReadOnlyList<StorageItem>> ListAsync(StoragePath directory, CancellationToken ct);
     IAsyncEnumerable<StorageItem> ListRecursiveAsync(StoragePath directory, CancellationToken ct);
-    Task<StorageItem> GetItemAsync(StoragePath path, CancellationToken ct);
+    Task<StorageItem?> GetItemAsync(StoragePath path, CancellationToken ct = default);
     Task<ObjectIntegrity> GetIntegrityAsync(StoragePath path, CancellationToken ct);
     Task<IReadOnlyList<KeyValuePair<string, string>>> GetPropertiesAsync(StoragePath path, CancellationToken ct);
 
     /// <summary>Reads <paramref name="buffer"/>.Length bytes at <paramref name="offset"/>.
     /// <paramref name="progress"/> reports cumulative bytes within this request.</summary>
-    Task ReadRangeAsync(StoragePath path, long offset, Memory<byte> buffer, Action<long> progress, CancellationToken ct);
+    Task ReadRangeAsync(StoragePath path, long offset, Memory<byte> buffer, Action<long>? progress, CancellationToken ct);
     Task<Stream> OpenReadAsync(StoragePath path, CancellationToken ct);
 
     /// <summary>
@@ -43,16 +43,16 @@ public interface IStorageProvider : IDisposable
     /// <summary>
     /// Progress reports a count of deleted items as the batch proceeds.
     /// </summary>
-    Task DeleteAsync(IReadOnlyList<StoragePath> paths, IProgress<int> progress, CancellationToken ct);
-    Task CreateDirectoryAsync(StoragePath directory, CancellationToken ct);
-    Task CreateContainerAsync(string name, CancellationToken ct);
+    Task DeleteAsync(IReadOnlyList<StoragePath> paths, IProgress<int>? progress, CancellationToken ct = default);
+    Task CreateDirectoryAsync(StoragePath directory, CancellationToken ct = default);
+    Task CreateContainerAsync(string name, CancellationToken ct = default);
 
     /// <summary>
     /// Null means no upper limit is reported; callers pass a validity no longer than this value
     /// when it is set.
     /// </summary>
     TimeSpan? MaxShareLinkValidity { get; }
-    Task<ShareLink> CreateShareLinkAsync(StoragePath path, TimeSpan validity, bool forceDownload, CancellationToken ct);
+    Task<ShareLink> CreateShareLinkAsync(StoragePath path, TimeSpan validity, bool forceDownload, CancellationToken ct = default);
 
     // Versions and snapshots. Capability flags that callers consult.
     bool SupportsVersions { get; }
@@ -69,7 +69,7 @@ public interface IStorageProvider : IDisposable
     Task RestoreVersionAsync(StoragePath path, ObjectVersion version, CancellationToken ct);
     Task CreateSnapshotAsync(StoragePath path, CancellationToken ct);
 
-    Task<QueryAccess> GetQueryAccessAsync(StoragePath path, CancellationToken ct);
+    Task<QueryAccess> GetQueryAccessAsync(StoragePath path, CancellationToken ct = default);
 }
 
 public enum ObjectVersionKind { Version, Snapshot }

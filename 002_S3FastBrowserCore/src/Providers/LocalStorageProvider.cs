@@ -89,7 +89,7 @@ public sealed class LocalStorageProvider : IStorageProvider
     }
 
     /// <summary>Absolute path -> StoragePath (the root is the one that contains the path).</summary>
-    public static StoragePath FromPhysical(string fullPath, bool directory)
+    public static StoragePath FromPhysical(string fullPath, bool directory = false)
     {
         fullPath = Path.GetFullPath(fullPath);
         // The longest matching root wins, so a path under the home directory maps to the home

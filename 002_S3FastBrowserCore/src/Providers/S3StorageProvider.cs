@@ -94,7 +94,7 @@ public sealed class S3StorageProvider : IStorageProvider
     {
         // Sorted set: profiles named in both files appear once, in ordinal order.
         var names = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (Func<IEnumerable<string>> source in
+        foreach (Func<IEnumerable<string>> source in (Func<IEnumerable<string>>[])
         [
             () => new SharedCredentialsFile().ListProfileNames(),
             () => new SharedCredentialsFile(Environment.GetEnvironmentVariable("AWS_CONFIG_FILE")

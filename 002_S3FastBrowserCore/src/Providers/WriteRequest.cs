@@ -21,4 +21,4 @@ public sealed record WriteRequest(
 }
 
 /// <summary>FR-6.3, FR-6.6, FR-6.9</summary>
-public sealed record WriteResult(string ETag, byte[]? StoredMd5, bool ETagIsMd5);
+public sealed record WriteResult(string? ETag, byte[]? StoredMd5, bool ETagIsMd5);

@@ -77,7 +77,7 @@ public sealed class DuckDbSession : IDisposable
     /// Creates the secret a target needs, and points the extensions at the
     /// proxy the application is configured with.
     /// </summary>
-    public void Configure(QueryAccess access, QueryProxy? extensionProxy, QueryProxy? storageProxy)
+    public void Configure(QueryAccess access, QueryProxy? extensionProxyUrl, QueryProxy? dataProxyUrl)
     {
         bool azure = access.Credentials is AzureQueryCredentials;
 
@@ -97,13 +97,13 @@ public sealed class DuckDbSession : IDisposable
             // — extensions.duckdb.org is an internet host — while storage
             // requests must be. So the proxy on the connection flips around
             // every download.
-            ApplyProxy(extensionProxy, azure: false);
+            ApplyProxy(extensionProxyUrl, azure: false);
             Load(extension);
         }
 
         // Always reapply the storage proxy last, since the extension download may have switched
         // it.
-        ApplyProxy(storageProxy, azure);
+        ApplyProxy(dataProxyUrl, azure);
 
         if (access.Credentials is { } credentials)
             Run(QuerySql.CreateSecret(SecretName, credentials));

@@ -1,1 +1,0 @@
-namespace S3FastBrowser.Core.Query;
