@@ -16,16 +16,16 @@ public enum SettingsTab { General, License, Copilot }
 public interface IDialogService
 {
     /// <summary>Shows the connection editor. Returns the edited connection or null if cancelled.</summary>
-    Task<ConnectionProfile?> EditConnectionAsync(ConnectionProfile existing);
+    Task<ConnectionProfile?> EditConnectionAsync(ConnectionProfile? existing = null);
 
     /// <summary>Shows the settings editor. Returns updated settings or null if cancelled.</summary>
     Task<TransferSettings?> EditSettingsAsync(TransferSettings current, LicenseViewModel license, SettingsTab tab = SettingsTab.General);
 
     /// <summary>Yes/No confirm dialog.</summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmText, bool danger = false);
+    Task<bool> ConfirmAsync(string title, string message, string confirmText, bool destructive = false);
 
     /// <summary>Multi-choice dialog. Returns selected index or null if cancelled.</summary>
-    Task<int?> ChooseAsync(string title, string message, int cancelIndex, params string[] options);
+    Task<int?> ChooseAsync(string title, string message, int defaultIndex, params string[] labels);
 
     /// <summary>Text prompt dialog (folder / file name).</summary>
     Task<string?> PromptAsync(string title, string message, string initial);

@@ -56,7 +56,7 @@ public sealed class UpdateService
     private static string? AppImagePath => Environment.GetEnvironmentVariable("APPIMAGE");
 
     /// <summary>Checks the feed; null means "no update" (or no feed).</summary>
-    public async Task<UpdateInfo?> CheckAsync(CancellationToken ct)
+    public async Task<UpdateInfo?> CheckAsync(CancellationToken ct = default)
     {
         if (Feed is not { } feed) return null;
         IReadOnlyList<string> kinds = OperatingSystem.IsWindows() && !InstalledWithInnoSetup && !InstalledWithMsi
@@ -66,7 +66,7 @@ public sealed class UpdateService
     }
 
     /// <summary>Downloads into the temp directory (so a crashed install attempt doesn't leave a stray file in the app dir).</summary>
-    public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress, CancellationToken ct)
+    public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress, CancellationToken ct = default)
     {
         var dir = Path.Combine(AppPaths.TempDirectory, "update-" + info.Version);
         Directory.CreateDirectory(dir);

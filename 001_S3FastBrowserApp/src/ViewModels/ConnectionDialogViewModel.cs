@@ -36,7 +36,7 @@ public sealed partial class ConnectionDialogViewModel : ObservableObject
 
         Name = _original.Name;
         // Only Azure maps to index 1; every other kind opens as S3-compatible.
-        KindIndex = _original.Kind == ProviderKind.Azure ? 1 : 0;
+        KindIndex = _original.Kind == ProviderKind.AzureBlob ? 1 : 0;
         // The auth combo indexes rely on the enum values matching the order of S3AuthModes and
         // AzureAuthModes; reordering either side breaks this cast and the casts in BuildProfile.
         S3AuthIndex = (int)_original.S3Auth;
@@ -44,7 +44,7 @@ public sealed partial class ConnectionDialogViewModel : ObservableObject
         Endpoint = _original.Endpoint ?? "";
         // A fresh key-based profile with no saved region starts at us-east-1; profile and
         // environment modes leave it blank.
-        Region = _original.Region ?? (_original.S3Auth == S3AuthMode.Keys ? "us-east-1" : "");
+        Region = _original.Region ?? (_original.S3Auth == S3AuthMode.AccessKeys ? "us-east-1" : "");
         AccessKey = _original.AccessKey ?? "";
         SecretKey = _original.SecretKey ?? "";
         SessionToken = _original.SessionToken ?? "";
@@ -141,7 +141,7 @@ public sealed partial class ConnectionDialogViewModel : ObservableObject
     {
         var profile = _original.Clone();
         profile.Name = string.IsNullOrWhiteSpace(Name) ? Loc.Get("conn_default_name") : Name.Trim();
-        profile.Kind = IsAzure ? ProviderKind.Azure : ProviderKind.S3Compatible;
+        profile.Kind = IsAzure ? ProviderKind.AzureBlob : ProviderKind.S3;
         profile.S3Auth = (S3AuthMode)S3AuthIndex;
         profile.AwsProfile = Clean(AwsProfile);
         profile.Endpoint = Clean(Endpoint);
@@ -174,7 +174,7 @@ public sealed partial class ConnectionDialogViewModel : ObservableObject
         // this dialog produced a fresh record; otherwise it is dropped so a record issued for one
         // account is never paired with another. Any other Azure auth mode, and every S3 profile,
         // saves no record.
-        profile.AzureAuthRecord = profile.AzureAuth == AzureAuthMode.Entra &&
+        profile.AzureAuthRecord = profile.AzureAuth == AzureAuthMode.EntraId &&
                                   (sameAccount || _authRecord != _original.AzureAuthRecord)
             ? _authRecord
             : null;
@@ -206,9 +206,9 @@ public sealed partial class ConnectionDialogViewModel : ObservableObject
                     return Loc.Get("conn_err_account");
                 // SasUrl is never null here because the constructor and bindings set strings, so
                 // Trim cannot throw.
-                case AzureAuthMode.Sas when !System.Uri.TryCreate(SasUrl.Trim(), System.UriKind.Absolute, out _):
+                case AzureAuthMode.SasUrl when !System.Uri.TryCreate(SasUrl.Trim(), System.UriKind.Absolute, out _):
                     return Loc.Get("conn_err_sas");
-                case AzureAuthMode.Entra when string.IsNullOrWhiteSpace(AccountName):
+                case AzureAuthMode.EntraId when string.IsNullOrWhiteSpace(AccountName):
                     return Loc.Get("conn_err_account_name");
             }
         }

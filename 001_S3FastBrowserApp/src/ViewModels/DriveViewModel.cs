@@ -42,24 +42,24 @@ public sealed partial class DriveViewModel : ObservableObject
     /// <summary>
     /// Only S3 and Azure count as cloud; every other kind, including Local, gets the computer icon.
     /// </summary>
-    public string IconKey => Kind is ProviderKind.S3 or ProviderKind.Azure ? "Cloud" : "Computer";
-    public string BrushKey => Kind switch { ProviderKind.S3 => "S3", ProviderKind.Azure => "Azure", _ => "Computer" };
+    public string IconKey => Kind is ProviderKind.S3 or ProviderKind.AzureBlob ? "Cloud" : "Computer";
+    public string BrushKey => Kind switch { ProviderKind.S3 => "S3", ProviderKind.AzureBlob => "Azure", _ => "Computer" };
 
     /// <summary>Icon for the containers (buckets/folders/containers) within this drive.</summary>
     public string ContainerIconKey => Kind == ProviderKind.Local ? "Drive" : "Bucket";
-    public string ContainerBrushKey => Kind switch { ProviderKind.S3 => "Bucket", ProviderKind.Azure => "Container", _ => "Drive" };
+    public string ContainerBrushKey => Kind switch { ProviderKind.S3 => "Bucket", ProviderKind.AzureBlob => "Container", _ => "Drive" };
 
     public string KindLabel => Kind switch
     {
         ProviderKind.S3 => Loc.Get("kind_s3"),
-        ProviderKind.Azure => "Azure Blob Storage",
+        ProviderKind.AzureBlob => "Azure Blob Storage",
         _ => Loc.Get("kind_local")
     };
 
     public string ContainerLabel => Kind switch
     {
         ProviderKind.S3 => "Bucket",
-        ProviderKind.Azure => "Container",
+        ProviderKind.AzureBlob => "Container",
         _ => Loc.Get("container_drive")
     };
 

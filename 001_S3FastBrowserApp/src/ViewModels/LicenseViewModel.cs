@@ -78,9 +78,9 @@ public sealed partial class LicenseViewModel : ObservableObject, System.IDisposa
             {
                 // Clearing the key also disables Activate until a new key is typed.
                 KeyText = string.Empty;
-                // Payload is taken as non-null because the check is valid; an Updated refresh
+                // Payload is taken as non-null because the check is valid; a Renewed refresh
                 // reports the new expiry instead of plain activation.
-                Succeeded(refresh is RefreshOutcome.Updated
+                Succeeded(refresh is RefreshOutcome.Renewed
                     ? Loc.F("license_renewed", Date(result.Check.Payload!.ExpiresAt))
                     : Loc.Get("license_activated"));
             }
@@ -101,7 +101,7 @@ public sealed partial class LicenseViewModel : ObservableObject, System.IDisposa
         await RunAsync(async () =>
         {
             RefreshOutcome outcome = await _manager.RefreshAsync();
-            if (outcome is RefreshOutcome.Updated)
+            if (outcome is RefreshOutcome.Renewed)
                 Succeeded(Loc.F("license_renewed", Date(_manager.Current.Payload!.ExpiresAt)));
             else
                 Failed(RefreshText(outcome));
@@ -122,12 +122,12 @@ public sealed partial class LicenseViewModel : ObservableObject, System.IDisposa
             TrialStartResult result = await _manager.StartTrialAsync();
             switch (result.Status)
             {
-                case TrialStartStatus.Started:
+                case TrialStartStatus.Active:
                     Succeeded(Loc.Get("trial_notice_title"));
                     break;
-                // No message for a redeemed trial; the Update in finally shows the resulting
+                // No message for an ended trial; the Update in finally shows the resulting
                 // license state.
-                case TrialStartStatus.Redeemed:
+                case TrialStartStatus.Ended:
                     break;
                 default:
                     TrialError = Loc.Get(result.Outcome switch
@@ -267,9 +267,9 @@ public sealed partial class LicenseViewModel : ObservableObject, System.IDisposa
     {
         LicenseStatus.Missing => Loc.Get("license_status_missing"),
         LicenseStatus.Malformed => Loc.Get("license_err_malformed"),
-        LicenseStatus.Forged => Loc.Get("license_err_signature"),
+        LicenseStatus.BadSignature => Loc.Get("license_err_signature"),
         LicenseStatus.WrongProduct => Loc.F("license_err_product", check.Payload!.Product),
-        LicenseStatus.Test => Loc.Get("license_err_test"),
+        LicenseStatus.TestKeyNotAccepted => Loc.Get("license_err_test"),
         LicenseStatus.Expired when check.IsEndedTrial =>
             Loc.F("trial_license_ended", Date(check.Payload!.ExpiresAt)),
         LicenseStatus.Expired => Loc.F("license_status_expired", Date(check.Payload!.ExpiresAt)),
@@ -281,21 +281,21 @@ public sealed partial class LicenseViewModel : ObservableObject, System.IDisposa
     };
 
     /// <summary>
-    /// Every outcome not listed, Updated included, reads as the service being unavailable.
+    /// Every outcome not listed, Renewed included, reads as the service being unavailable.
     /// </summary>
     private static string RefreshText(RefreshOutcome outcome) => outcome switch
     {
         RefreshOutcome.Inactive => Loc.Get("license_refresh_inactive"),
         RefreshOutcome.NotFound => Loc.Get("license_refresh_not_found"),
-        RefreshOutcome.Invalid => Loc.Get("license_refresh_invalid"),
+        RefreshOutcome.InvalidKey => Loc.Get("license_refresh_invalid"),
         _ => Loc.Get("license_refresh_unavailable"),
     };
 
     private static string ResultText(RefreshOutcome outcome) => Loc.Get(outcome switch
     {
-        RefreshOutcome.Updated => "license_result_renewed",
+        RefreshOutcome.Renewed => "license_result_renewed",
         RefreshOutcome.Inactive => "license_result_inactive",
-        RefreshOutcome.Invalid => "license_result_invalid",
+        RefreshOutcome.InvalidKey => "license_result_invalid",
         RefreshOutcome.NotFound => "license_result_not_found",
         _ => "license_result_retry",
     });

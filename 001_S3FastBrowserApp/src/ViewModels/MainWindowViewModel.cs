@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty, NotifyCanExecuteChangedFor(
         nameof(OpenCommand), nameof(DownloadCommand), nameof(CopyCommand), nameof(CutCommand),
         nameof(DeleteCommand), nameof(RenameCommand), nameof(PropertiesCommand), nameof(CopyPathCommand),
-        nameof(ShareLinkCommand), nameof(VersionsCommand), nameof(QueryCommand), nameof(OpenExternalCommand))]
+        nameof(ShareLinkCommand), nameof(VersionsCommand), nameof(QueryCommand), nameof(NewQueryTabCommand), nameof(OpenExternalCommand))]
     private FileItemViewModel? _selectedItem;
 
     /// <summary>Items currently selected in the right pane.</summary>
@@ -135,7 +135,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         CurrentDrive is { IsLocal: false } d && CurrentPath.IsRoot && d.Provider.SupportsContainerCreation;
 
     private bool HasSelection => SelectedItem != null;
-    private bool HasFileOrFolderSelection => SelectedItem is { Item.Type: not StorageItemType.Other };
+    private bool HasFileOrFolderSelection => SelectedItem is not null;
 
     public async Task InitializeAsync()
     {
@@ -248,9 +248,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     Destination = destination.Provider, DestinationDrive = destination.Name, DestinationDriveId = destination.Id, DestinationPath = record.DestinationPath,
                     Kind = record.Kind, DeleteSource = record.DeleteSource, Conflict = record.Conflict,
                     TotalBytes = record.TotalBytes, Checkpoint = record.Checkpoint, Error = record.Error,
-                    // A job that had settled with warnings comes back as it was; everything else is queued again.
-                    State = record.State == TransferState.CompletedWithWarnings
-                        ? TransferState.CompletedWithWarnings : TransferState.Queued
+                    // A job that had already completed comes back as it was; everything else is queued again.
+                    State = record.State == TransferState.Completed
+                        ? TransferState.Completed : TransferState.Queued
                 };
                 _services.Transfers.Restore(job);
                 restored++;
@@ -469,6 +469,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await NavigateAsync(drive, path);
     }
 
+    /// <summary>Ctrl+G: asks for an address and goes there, as the address bar does.</summary>
+    [RelayCommand]
+    private async Task GotoDialogAsync()
+    {
+        var text = await Dialogs.PromptAsync(Core.Localization.Loc.Get("goto_title"), Core.Localization.Loc.Get("goto_prompt"), AddressText);
+        if (string.IsNullOrWhiteSpace(text)) return;
+        AddressText = text;
+        await NavigateAddressAsync();
+    }
+
     [RelayCommand(CanExecute = nameof(HasSelection))]
     private async Task OpenAsync()
     {
@@ -541,11 +551,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanQuery))]
     private Task QueryAsync() => SelectedItem is { } item ? OpenQueryTabAsync(item) : Task.CompletedTask;
 
+    /// <summary>Ctrl+N: a new query tab over the selected file, as each tab queries one file.</summary>
+    [RelayCommand(CanExecute = nameof(CanQuery))]
+    private Task NewQueryTabAsync() => QueryAsync();
+
     public async Task OpenQueryTabAsync(FileItemViewModel item)
     {
         var tab = new QueryTabViewModel(item.Drive, item.Item.Path, item.Name,
             () => _services.Settings,
-            new QueryCopilotHost(() => OpenSettingsAsync(SettingsTab.Copilot), ConfirmCopilotDisclosureAsync));
+            new QueryCopilotHost { OpenSettings = () => OpenSettingsAsync(SettingsTab.Copilot), ConfirmDisclosure = ConfirmCopilotDisclosureAsync }) { Dialogs = Dialogs };
         QueryTabs.Add(tab);
         OnPropertyChanged(nameof(HasQueryTabs));
         ActiveQuery = tab;
@@ -577,6 +591,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     [RelayCommand]
     private void SelectQueryTab(QueryTabViewModel tab) => ActiveQuery = tab;
+
+    /// <summary>Ctrl+W: closes the query tab in front; with the explorer in front there is nothing to close.</summary>
+    [RelayCommand]
+    private void Close()
+    {
+        if (ActiveQuery is { } tab) CloseQueryTab(tab);
+    }
 
     [RelayCommand]
     private void CloseQueryTab(QueryTabViewModel tab)
@@ -736,7 +757,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // Trailing separators and ':' are trimmed, so a drive root such as "C:\" uploads
                 // as a folder named "C".
                 var name = new DirectoryInfo(p).Name.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar, ':');
-                sources.Add(new StorageItem { Path = LocalStorageProvider.FromPhysical(p, true), Name = name, Type = StorageItemType.Folder });
+                sources.Add(new StorageItem { Path = LocalStorageProvider.FromPhysical(p, true), Name = name, Type = StorageItemType.Directory });
             }
             else if (File.Exists(p))
             {
@@ -752,7 +773,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasFileOrFolderSelection))]
     private async Task DownloadAsync()
     {
-        var items = Selection.Where(i => i.Item.Type != StorageItemType.Other).ToList();
+        var items = Selection.ToList();
         if (items.Count == 0) return;
 
         var folder = await Dialogs.PickFolderAsync(Core.Localization.Loc.Get("pick_download_folder"));
@@ -769,7 +790,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private async Task SetClipboardAsync(bool cut)
     {
-        var items = Selection.Where(i => i.Item.Type != StorageItemType.Other).ToList();
+        var items = Selection.ToList();
         if (items.Count == 0) return;
 
         _clipboard = (items[0].Drive, items.Select(i => i.Item).ToList(), cut);
@@ -895,7 +916,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// <summary>Drop of the right-pane selection onto a tree folder.</summary>
     public async Task DropOnTreeNodeAsync(TreeNodeViewModel node, bool move)
     {
-        var items = Selection.Where(i => i.Item.Type != StorageItemType.Other).ToList();
+        var items = Selection.ToList();
         // Drops onto a drive root are ignored, because items need a folder to land in.
         if (items.Count == 0 || node.Path.IsRoot) return;
         await StartCopyAsync(items[0].Drive, items.Select(i => i.Item).ToList(), node.Drive, node.Path, move);
@@ -1067,7 +1088,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         try
         {
-            await CurrentDrive.Provider.CreateDirectoryAsync(CurrentPath.Child(name, asDirectory: true));
+            await CurrentDrive.Provider.CreateDirectoryAsync(CurrentPath.Child(name, isDirectory: true));
             SelectedTreeNodeRefresh();
             await LoadCurrentAsync();
         }
@@ -1107,7 +1128,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasFileOrFolderSelection))]
     private async Task DeleteAsync()
     {
-        var items = Selection.Where(i => i.Item.Type != StorageItemType.Other).ToList();
+        var items = Selection.ToList();
         if (items.Count == 0) return;
         var drive = items[0].Drive;
         var folders = items.Count(i => i.IsDirectory);
@@ -1143,7 +1164,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasFileOrFolderSelection))]
     private async Task RenameAsync()
     {
-        if (SelectedItem is not { } item || item.Item.Type == StorageItemType.Other) return;
+        if (SelectedItem is not { } item || item.Item.Type == StorageItemType.Container) return;
 
         var name = await Dialogs.PromptAsync(Core.Localization.Loc.Get("menu_rename"), Core.Localization.Loc.Get("rename_prompt"), item.Name);
         // An empty name, or one equal to the current name, cancels the rename. This comparison

@@ -62,7 +62,7 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
         Themes = [Loc.Get("theme_system"), Loc.Get("theme_light"), Loc.Get("theme_dark")];
 
         var languages = new System.Collections.Generic.List<string> { Loc.Get("language_auto") };
-        languages.AddRange(Loc.Languages.Select(l => l.DisplayName));
+        languages.AddRange(Loc.Languages.Select(l => l.Label));
         Languages = [.. languages];
 
         PartSizeMB = m_current.PartSizeMB;

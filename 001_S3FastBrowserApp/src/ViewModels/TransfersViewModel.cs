@@ -152,7 +152,7 @@ public sealed partial class TransfersViewModel : ObservableObject
         for (int i = 0; i < Items.Count && overflow > 0;)
         {
             var s = Items[i].Job.State;
-            if (s is TransferState.Completed or TransferState.Cancelled)
+            if (s is TransferState.Completed or TransferState.Canceled)
             {
                 // Dropping the id means a later JobAdded for the same job would create a new row.
                 _byId.Remove(Items[i].Job.Id);

@@ -1,6 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using S3FastBrowser.App.Services;
 using S3FastBrowser.App.ViewModels;
 using S3FastBrowser.Core.Models;

@@ -15,22 +15,6 @@ namespace S3FastBrowser.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-#if DEBUG
-        this.AttachDevTools();
-#endif
-        DataContext = new MainWindowViewModel();
-
-        KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.W && e.KeyModifiers == KeyModifiers.Control
-                && DataContext is MainWindowViewModel vm)
-                vm.CloseCommand.Execute(null);
-        };
-    }
-
     internal IDataTemplate NameCellTemplate =>
         new FuncDataTemplate<object>((_, _) => BuildNameCell());
 
@@ -47,14 +31,14 @@ public partial class MainWindow : Window
             Margin = new Thickness(8, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        panel.Bind(ToolTip.TipProperty, new Binding("Key"));
+        panel.Bind(ToolTip.TipProperty, new Binding("Item.Path.Key"));
 
         var icon = new PathIcon { Width = 14, Height = 14 };
-        icon.Bind(PathIcon.DataProperty, new Binding("Kind")
+        icon.Bind(PathIcon.DataProperty, new Binding("IconKey")
         {
             Converter = this.FindResource("IconGeometry") as IValueConverter
         });
-        icon.Bind(TemplatedControl.ForegroundProperty, new Binding("Kind")
+        icon.Bind(TemplatedControl.ForegroundProperty, new Binding("BrushKey")
         {
             Converter = this.FindResource("IconBrush") as IValueConverter
         });
@@ -76,9 +60,9 @@ public partial class MainWindow : Window
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        panel.Children.Add(CreateTransferButton("tip_pause", "CanPause", "PauseCommand", "Icon.Pause", 11));
-        panel.Children.Add(CreateTransferButton("tip_resume", "CanResume", "ResumeCommand", "Icon.Play", 11));
-        panel.Children.Add(CreateTransferButton("tip_cancel", "CanCancel", "CancelCommand", "Icon.Close", 10));
+        panel.Children.Add(CreateTransferButton("tip_pause", "CanPause", "PauseItemCommand", "Icon.Pause", 11));
+        panel.Children.Add(CreateTransferButton("tip_resume", "CanResume", "ResumeItemCommand", "Icon.Play", 11));
+        panel.Children.Add(CreateTransferButton("tip_cancel", "CanCancel", "CancelItemCommand", "Icon.Close", 10));
         return panel;
     }
 
