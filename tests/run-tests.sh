@@ -15,7 +15,7 @@ S3_PORT="$(free_port)"; AZ_PORT="$(free_port)"
 moto_server -H 127.0.0.1 -p "$S3_PORT" >"$WORK/moto.log" 2>&1 & MOTO=$!
 "$TOOLS/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort "$AZ_PORT" --location "$WORK/azurite" \
   --skipApiVersionCheck --loose --silent >"$WORK/azurite.log" 2>&1 & AZ=$!
-trap 'kill $MOTO $AZ 2>/dev/null || true; rm -rf "$WORK"' EXIT
+trap 'kill $MOTO $AZ 2>/dev/null; wait 2>/dev/null; rm -rf "$WORK" || true' EXIT
 for _ in $(seq 1 60); do
   if curl -s -o /dev/null "http://127.0.0.1:$S3_PORT/" && curl -s -o /dev/null "http://127.0.0.1:$AZ_PORT/"; then break; fi
   sleep 0.5
