@@ -67,6 +67,7 @@ public sealed class UpdateChecker(HttpClient http)
             File.Delete(partial);
             throw new InvalidDataException(Loc.F("update_err_hash", asset.FileName));
         }
+        await output.DisposeAsync().ConfigureAwait(false);
         File.Move(partial, destination, overwrite: true);
     }
 

@@ -18,6 +18,7 @@ public sealed class FakeDialogs : IDialogService
     public Func<ShareLinkViewModel, Task>? OnShareLink { get; set; }
     public Func<VersionsViewModel, Task>? OnVersions { get; set; }
     public Func<TransferSettings, LicenseViewModel, TransferSettings?>? OnSettings { get; set; }
+    public Func<Func<Task>?, Task>? OnAbout { get; set; }
 
     private T Next<T>(T cancelled) => Answers.Count > 0 ? (T)Answers.Dequeue()! : cancelled;
 
@@ -34,7 +35,7 @@ public sealed class FakeDialogs : IDialogService
     public Task ShowShareLinkAsync(ShareLinkViewModel viewModel) => OnShareLink?.Invoke(viewModel) ?? Task.CompletedTask;
     public Task ShowVersionsAsync(VersionsViewModel viewModel) => OnVersions?.Invoke(viewModel) ?? Task.CompletedTask;
     public Task<string?> PickSaveFileAsync(string title, string suggestedName) => Task.FromResult(Next<string?>(null));
-    public Task ShowAboutAsync(Func<Task>? checkForUpdates = null) => Task.CompletedTask;
+    public Task ShowAboutAsync(Func<Task>? checkForUpdates = null) => OnAbout?.Invoke(checkForUpdates) ?? Task.CompletedTask;
     public Task SetClipboardTextAsync(string text) { Clipboard = text; return Task.CompletedTask; }
     public Task<string?> GetClipboardTextAsync() => Task.FromResult(Clipboard);
     public Task<IReadOnlyList<string>> GetClipboardFilesAsync() => Task.FromResult(ClipboardFiles);
