@@ -341,6 +341,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var path = CurrentPath;
 
         AddressText = FormatAddress(drive, path);
+        IsSearchMode = false;   // a plain listing replaces any search results
         Items.ResetWith(Array.Empty<FileItemViewModel>());
         SetSelection(Array.Empty<FileItemViewModel>());
         IsBusy = true;
