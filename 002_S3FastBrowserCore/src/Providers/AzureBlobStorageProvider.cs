@@ -43,7 +43,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
         // The tier name is passed through as typed after trimming; an empty or blank field means
         // no tier is sent with uploads or copies.
         _uploadTier = string.IsNullOrWhiteSpace(profile.UploadStorageClass)
-            ? null : new AccessTier(profile.UploadStorageClass.Trim());
+            ? (AccessTier?)null : new AccessTier(profile.UploadStorageClass.Trim());
         _uploadMetadata = UploadMetadata.Parse(profile.UploadMetadata);
         // Blobnamen unveraendert lassen (Schraegstriche nicht kuerzen).
         var options = new BlobClientOptions((BlobClientOptions.ServiceVersion)32)

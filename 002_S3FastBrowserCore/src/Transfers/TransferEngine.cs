@@ -310,6 +310,7 @@ public sealed class TransferEngine(MemoryBudget budget)
                             continue;
                         }
 
+                        await PaceAsync(length, settings.BandwidthLimitMBps, token).ConfigureAwait(false);
                         await Retry.RunAsync(() => { if (countOnRead) RetryReset(); return source.ReadRangeAsync(sourcePath, offset, buffer.AsMemory(0, length), countOnRead ? onWrite : null, token); }, settings.MaxRetries, token).ConfigureAwait(false);
                         var pmd5 = needPartMd5 ? MD5.HashData(buffer.AsSpan(0, length)) : null;
                         if (pmd5 is not null) partMd5[i] = pmd5;
@@ -358,6 +359,24 @@ public sealed class TransferEngine(MemoryBudget budget)
         }
 
         return hasher.GetFullHash();
+    }
+
+    private readonly object _paceLock = new();
+    private long _paceNext;
+
+    /// <summary>Holds a part back so all transfers together stay within BandwidthLimitMBps (0: unlimited).</summary>
+    private async Task PaceAsync(long bytes, double limitMBps, CancellationToken ct)
+    {
+        if (limitMBps <= 0) return;
+        long wait;
+        lock (_paceLock)
+        {
+            var now = Environment.TickCount64;
+            var start = Math.Max(now, _paceNext);
+            _paceNext = start + (long)(bytes * 1000 / (limitMBps * PartSizing.MB));
+            wait = start - now;
+        }
+        if (wait > 0) await Task.Delay(TimeSpan.FromMilliseconds(wait), ct).ConfigureAwait(false);
     }
 
     // ---- verification ----
