@@ -1,0 +1,45 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using S3FastBrowser.App.Services;
+using S3FastBrowser.App.ViewModels;
+using S3FastBrowser.App.Views;
+
+namespace S3FastBrowser.Tests.App;
+
+public class MainWindowViewTests
+{
+    [AvaloniaFact]
+    public async Task Main_window_lays_out_its_panels_lists_the_folder_and_the_address_box_navigates()
+    {
+        TestEnvironment.FreshDataDir();
+        var vm = new MainWindowViewModel(new AppServices()) { Dialogs = new FakeDialogs() };
+        var window = new MainWindow(vm);
+        window.Show();
+        await vm.InitializeAsync();
+
+        var panels = window.GetVisualDescendants().OfType<UserControl>().Select(c => c.GetType()).ToHashSet();
+        Assert.Subset(panels, new HashSet<Type> { typeof(ConnPanel), typeof(ToolbarPanel), typeof(FileListPanel),
+            typeof(TransfersPanel), typeof(StatusBarPanel), typeof(PageRowsPanel), typeof(GlobalSettingsPanel) });
+        var files = window.GetVisualDescendants().OfType<FileListPanel>().Single();
+        var grid = files.FindControl<DataGrid>("Grid")!;
+        Assert.NotEmpty(vm.Items);
+        Assert.Same(vm.Items, grid.ItemsSource);
+
+        var dir = TestEnvironment.NewFolder();
+        File.WriteAllText(Path.Combine(dir, "hello.txt"), "hi");
+        var address = files.FindControl<TextBox>("AddressBox")!;
+        address.Focus();
+        address.SelectAll();
+        window.KeyTextInput(dir);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await vm.NavigateAddressCommand.ExecutionTask!;
+        window.UpdateLayout();
+
+        Assert.Equal("hello.txt", Assert.Single(vm.Items).Name);
+        Assert.Contains(grid.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "hello.txt");
+        window.Close();
+    }
+}
