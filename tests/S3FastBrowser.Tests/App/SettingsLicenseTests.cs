@@ -90,6 +90,8 @@ public class SettingsLicenseTests
             Assert.Equal(ThemeVariant.Dark, Avalonia.Application.Current!.RequestedThemeVariant);
             Assert.Equal("pt", Loc.Language);
             Assert.Equal(Loc.Get("drive_local"), vm.LocalDrive.Name);   // re-labelled through Loc.LanguageChanged
+            // The language change and the hidden-files setting each reload the listing: wait for the last one.
+            for (var i = 0; i < 100 && !vm.Items.Any(x => x.Name == ".dotfile"); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
             Assert.Contains(vm.Items, i => i.Name == ".dotfile");
             var reread = new AppServices().Settings;
             Assert.Equal((5, 3, "Dark", "pt", true, ProxyMode.System),
