@@ -27,6 +27,8 @@ public class MainWindowViewTests
         var grid = files.FindControl<DataGrid>("Grid")!;
         Assert.NotEmpty(vm.Items);
         Assert.Same(vm.Items, grid.ItemsSource);
+        Assert.Contains(window.GetVisualDescendants().OfType<TreeViewItem>().SelectMany(i => i.GetVisualDescendants().OfType<TextBlock>()),
+            t => t.Text == vm.LocalDrive.Name);
 
         var dir = TestEnvironment.NewFolder();
         File.WriteAllText(Path.Combine(dir, "hello.txt"), "hi");
@@ -40,6 +42,13 @@ public class MainWindowViewTests
 
         Assert.Equal("hello.txt", Assert.Single(vm.Items).Name);
         Assert.Contains(grid.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "hello.txt");
+
+        File.WriteAllText(Path.Combine(dir, "t.csv"), "a\n1\n");
+        await vm.RefreshCommand.ExecuteAsync(null);
+        vm.SelectedItem = vm.Items.Single(i => i.Name == "t.csv");
+        await vm.QueryCommand.ExecuteAsync(null);
+        window.UpdateLayout();
+        Assert.Same(vm.ActiveQuery, window.GetVisualDescendants().OfType<QueryTabView>().Single(v => v.IsEffectivelyVisible).DataContext);
         window.Close();
     }
 }
