@@ -19,7 +19,7 @@ public static class Program
         }
     }
 
-    /// <summary>Also used by the designer and the headless tests.</summary>
+    /// <summary>Also used by the designer.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>()
             .UsePlatformDetect()

@@ -86,7 +86,6 @@ public sealed partial class VersionsViewModel : ObservableObject
         if (target == null) return;
         await RunAsync(async ct =>
         {
-            var done = false;
             try
             {
                 await Task.Run(async () =>
@@ -105,12 +104,12 @@ public sealed partial class VersionsViewModel : ObservableObject
                             BatchProgress = row.Version.Size > 0 ? copied * 100.0 / row.Version.Size : 100);
                     }
                 }, ct);
-                done = true;
             }
-            finally
+            catch
             {
                 // A download that did not finish leaves no partial file behind.
-                if (!done) try { File.Delete(target); } catch { /* best effort */ }
+                try { File.Delete(target); } catch { /* best effort */ }
+                throw;
             }
             Status = Loc.F("ver_downloaded", target);
         });

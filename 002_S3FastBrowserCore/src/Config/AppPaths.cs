@@ -7,7 +7,7 @@ namespace S3FastBrowser.Core.Config;
 /// </summary>
 public static class AppPaths
 {
-    public const string DataDirectoryVariable = "S3FB_DATA_DIR";
+    private const string DataDirectoryVariable = "S3FB_DATA_DIR";
 
     public static string DataDirectory
     {

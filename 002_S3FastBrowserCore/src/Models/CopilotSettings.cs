@@ -33,13 +33,8 @@ public sealed class CopilotSettings
 
     public CopilotSettings Clone() => (CopilotSettings)MemberwiseClone();
 
-    public static string ProviderName(CopilotProvider provider) => provider switch
-    {
-        CopilotProvider.Anthropic => "Anthropic",
-        CopilotProvider.OpenAI => "OpenAI",
-        CopilotProvider.Ollama => "Ollama",
-        _ => provider.ToString(),
-    };
+    /// <summary>The provider's display name; the enum members are named after the products.</summary>
+    public static string ProviderName(CopilotProvider provider) => provider.ToString();
 
     public static string DefaultModel(CopilotProvider provider) => provider switch
     {

@@ -16,7 +16,7 @@ public sealed class StorageItem
 
     public static StorageItem Directory(StoragePath path, DateTimeOffset? lastModified = null) => new()
     {
-        Path = path.IsContainer || path.IsRoot ? path : path.AsDirectory(),
+        Path = path.AsDirectory(),
         Name = path.Name,
         Type = path.IsContainer ? StorageItemType.Container : StorageItemType.Directory,
         LastModified = lastModified,

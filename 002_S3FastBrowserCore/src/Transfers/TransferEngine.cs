@@ -23,6 +23,8 @@ namespace S3FastBrowser.Core.Transfers;
 public sealed class TransferEngine(MemoryBudget budget)
 {
     private readonly MemoryBudget _budget = budget;
+    private readonly object _paceLock = new();
+    private long _paceNext;
 
     public async Task<TransferResult> CopyAsync(
         IStorageProvider source,
@@ -360,9 +362,6 @@ public sealed class TransferEngine(MemoryBudget budget)
 
         return hasher.GetFullHash();
     }
-
-    private readonly object _paceLock = new();
-    private long _paceNext;
 
     /// <summary>Holds a part back so all transfers together stay within BandwidthLimitMBps (0: unlimited).</summary>
     private async Task PaceAsync(long bytes, double limitMBps, CancellationToken ct)

@@ -3,7 +3,7 @@ namespace S3FastBrowser.Core.Util;
 /// <summary>Content types by file extension.</summary>
 public static class MimeTypes
 {
-    public const string Default = "application/octet-stream";
+    private const string Default = "application/octet-stream";
 
     private static readonly Dictionary<string, string> ByExtension = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -33,7 +33,7 @@ public static class MimeTypes
         [".pptx"] = "application/vnd.openxmlformats-officedocument.presentationml.presentation",
     };
 
-    /// Images the preview can decode.
+    /// <summary>Images the preview can decode.</summary>
     private static readonly HashSet<string> Images = new(StringComparer.OrdinalIgnoreCase)
         { ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp", ".ico" };
 

@@ -6,6 +6,7 @@ using S3FastBrowser.App.ViewModels;
 using S3FastBrowser.Core.Models;
 using S3FastBrowser.Core.Providers;
 using S3FastBrowser.Core.Transfers;
+using static S3FastBrowser.Tests.TestEnvironment;
 
 namespace S3FastBrowser.Tests.App;
 
@@ -25,10 +26,9 @@ public class LocalExplorerTests
         var services = new AppServices();
         var jobs = new List<TransferJob>();
         services.Transfers.JobAdded += j => { lock (jobs) jobs.Add(j); };
-        var vm = new MainWindowViewModel(services) { Dialogs = new FakeDialogs() };
-        await vm.InitializeAsync();
+        var (vm, dialogs) = await OpenWindowAsync(services);
         await vm.NavigateAsync(vm.LocalDrive, Local(dir));
-        return new Ctx(vm, (FakeDialogs)vm.Dialogs, jobs, dir);
+        return new Ctx(vm, dialogs, jobs, dir);
     }
 
     private static StoragePath Local(string dir) => LocalStorageProvider.FromPhysical(dir, true);
@@ -40,16 +40,6 @@ public class LocalExplorerTests
         var items = names.Select(n => Item(vm, n)).ToList();
         vm.SelectedItem = items[0];
         vm.SetSelection(items);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15), "timed out");
-            await Task.Delay(50);
-        }
     }
 
     /// <summary>Waits for every queued transfer to finish and (unless told not to) shows the folder afresh.</summary>

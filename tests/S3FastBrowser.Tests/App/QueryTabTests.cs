@@ -20,7 +20,7 @@ namespace S3FastBrowser.Tests.App;
 public sealed class CopilotStandIn : IDisposable
 {
     private readonly Process _process;
-    public int Port { get; } = FreePort();
+    public int Port { get; } = TestEnvironment.FreePort();
 
     public CopilotStandIn()
     {
@@ -44,15 +44,6 @@ public sealed class CopilotStandIn : IDisposable
         return null;
     }
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     public void Dispose() { _process.Kill(); _process.WaitForExit(); _process.Dispose(); }
 }
 
@@ -65,9 +56,7 @@ public class QueryTabTests(CopilotStandIn llm) : IClassFixture<CopilotStandIn>
     {
         TestEnvironment.FreshDataDir();
         var services = new AppServices();
-        var dialogs = new FakeDialogs();
-        var vm = new MainWindowViewModel(services) { Dialogs = dialogs };
-        await vm.InitializeAsync();
+        var (vm, dialogs) = await TestEnvironment.OpenWindowAsync(services);
         var dir = TestEnvironment.NewFolder();
         foreach (var (name, text) in files) File.WriteAllText(Path.Combine(dir, name), text);
         await vm.NavigateAsync(vm.LocalDrive, LocalStorageProvider.FromPhysical(dir, true));
@@ -222,7 +211,7 @@ public class QueryTabTests(CopilotStandIn llm) : IClassFixture<CopilotStandIn>
         TestEnvironment.FreshDataDir();
         var services = new AppServices();
         using var license = new LicenseViewModel(services.License);
-        foreach (var (port, ok) in new[] { (llm.Port, true), (CopilotStandIn.FreePort(), false) })
+        foreach (var (port, ok) in new[] { (llm.Port, true), (TestEnvironment.FreePort(), false) })
         {
             UseStandIn(services, port);
             var settings = new SettingsDialogViewModel(services.Settings, license);

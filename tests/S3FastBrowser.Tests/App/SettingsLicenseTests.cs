@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,6 +15,7 @@ using S3FastBrowser.Core.Localization;
 using S3FastBrowser.Core.Models;
 using S3FastBrowser.Core.Providers;
 using S3FastBrowser.Core.Updates;
+using S3FastBrowser.Tests.Core;
 using AppRoot = S3FastBrowser.App.App;
 
 namespace S3FastBrowser.Tests.App;
@@ -23,17 +23,6 @@ namespace S3FastBrowser.Tests.App;
 public class SettingsLicenseTests
 {
     private static void Click(Window w, string button) => w.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static string B64(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static int ClosedPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     [AvaloniaFact]
     public async Task Settings_dialog_shows_the_saved_values_refuses_a_bad_proxy_and_applies_what_it_saves()
@@ -44,9 +33,7 @@ public class SettingsLicenseTests
             BandwidthLimitMBps = 12.5, VerifyIntegrity = false, Theme = "Light", Language = "en", CheckForUpdates = false };
         seed.SaveSettings();
         var services = new AppServices();
-        var fakes = new FakeDialogs();
-        var vm = new MainWindowViewModel(services) { Dialogs = fakes };
-        await vm.InitializeAsync();
+        var (vm, fakes) = await TestEnvironment.OpenWindowAsync(services);
         var dir = TestEnvironment.NewFolder();
         File.WriteAllText(Path.Combine(dir, ".dotfile"), "x");
         File.WriteAllText(Path.Combine(dir, "plain.txt"), "x");
@@ -91,7 +78,7 @@ public class SettingsLicenseTests
             Assert.Equal("pt", Loc.Language);
             Assert.Equal(Loc.Get("drive_local"), vm.LocalDrive.Name);   // re-labelled through Loc.LanguageChanged
             // The language change and the hidden-files setting each reload the listing: wait for the last one.
-            for (var i = 0; i < 100 && !vm.Items.Any(x => x.Name == ".dotfile"); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+            await TestEnvironment.Until(() => vm.Items.Any(x => x.Name == ".dotfile"));
             Assert.Contains(vm.Items, i => i.Name == ".dotfile");
             var reread = new AppServices().Settings;
             Assert.Equal((5, 3, "Dark", "pt", true, ProxyMode.System),
@@ -109,7 +96,7 @@ public class SettingsLicenseTests
     public async Task Activation_window_names_bad_keys_and_a_trial_with_no_licensing_site_fails()
     {
         TestEnvironment.FreshDataDir();
-        var site = $"http://127.0.0.1:{ClosedPort()}";
+        var site = $"http://127.0.0.1:{TestEnvironment.FreePort()}";
         var file = Path.Combine(TestEnvironment.NewFolder(), "license.json");
         var manager = new LicenseManager(new LicenseClient(new HttpClient(), site), file);
         ActivationWindow? window = null;
@@ -121,8 +108,7 @@ public class SettingsLicenseTests
         license.KeyText = "VYSU1.not-a-key";
         await license.ActivateCommand.ExecuteAsync(null);
         Assert.Equal((Loc.Get("license_err_malformed"), true), (license.Message, license.MessageIsError));
-        var body = Encoding.UTF8.GetBytes("{\"v\":1,\"id\":\"X\",\"product\":\"s3fastbrowser\",\"live\":true,\"expires_at\":\"2099-01-01T00:00:00Z\"}");
-        license.KeyText = $"VYSU1.{B64(body)}.{B64(new byte[64])}";
+        license.KeyText = LicenseRulesTests.ForeignSignedKey();
         await license.ActivateCommand.ExecuteAsync(null);
         Assert.Equal((Loc.Get("license_err_signature"), true), (license.Message, license.MessageIsError));
 
@@ -137,9 +123,7 @@ public class SettingsLicenseTests
         Assert.False(await gate);
 
         // The status bar and the trial notices follow the licence: none without one.
-        var fakes = new FakeDialogs();
-        var vm = new MainWindowViewModel(new AppServices()) { Dialogs = fakes };
-        await vm.InitializeAsync();
+        var (vm, fakes) = await TestEnvironment.OpenWindowAsync(new AppServices());
         Assert.False(vm.ShowTrialStatus);
         Assert.Equal("", vm.TrialStatusText);
         Assert.Empty(fakes.Messages);
@@ -194,9 +178,9 @@ public class SettingsLicenseTests
         var fakes = new FakeDialogs();
         var vm = new MainWindowViewModel(services) { Dialogs = fakes };
 
-        services.Settings.UpdateFeedUrl = $"http://127.0.0.1:{ClosedPort()}/feed.json";
+        services.Settings.UpdateFeedUrl = $"http://127.0.0.1:{TestEnvironment.FreePort()}/feed.json";
         await vm.CheckForUpdatesAsync(manual: true);
-        services.Settings.UpdateFeedUrl = $"https://127.0.0.1:{ClosedPort()}/feed.json";
+        services.Settings.UpdateFeedUrl = $"https://127.0.0.1:{TestEnvironment.FreePort()}/feed.json";
         await vm.CheckForUpdatesAsync(manual: true);
 
         Assert.Equal(Loc.Get("update_not_configured"), fakes.Messages[0]);

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using S3FastBrowser.App;
 using S3FastBrowser.App.Services;
 using S3FastBrowser.App.ViewModels;
 using S3FastBrowser.App.Views;

@@ -13,6 +13,7 @@ using S3FastBrowser.Core.Models;
 using S3FastBrowser.Core.Providers;
 using S3FastBrowser.Tests.App;
 using static S3FastBrowser.Tests.Cloud.CloudHosts;
+using static S3FastBrowser.Tests.TestEnvironment;
 
 namespace S3FastBrowser.Tests.Cloud;
 
@@ -31,9 +32,7 @@ public class CloudConnectionTests
         TestEnvironment.FreshDataDir();
         var services = new AppServices();
         services.Connections.Add(kind == "s3" ? S3Profile() : AzureProfile());
-        var dialogs = new FakeDialogs();
-        var vm = new MainWindowViewModel(services) { Dialogs = dialogs };
-        await vm.InitializeAsync();
+        var (vm, dialogs) = await OpenWindowAsync(services);
         var s = new Session(vm, dialogs, vm.Drives[1], new StoragePath("t" + Guid.NewGuid().ToString("N"), string.Empty));
         await s.Provider.CreateContainerAsync(s.Bucket.Container);
         await Put(s.Provider, s.At("a.txt"), "alpha");
@@ -50,15 +49,6 @@ public class CloudConnectionTests
     }
 
     private static async Task<string> Text(Session s, string key) => Encoding.UTF8.GetString(await ReadAll(s.Provider, s.At(key)));
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; !condition(); i++)
-        {
-            Assert.True(i < 1500, "timed out");
-            await Task.Delay(20);
-        }
-    }
 
     /// <summary>Runs a command as its button does: only while it is enabled.</summary>
     private static Task Run(IAsyncRelayCommand command)
@@ -102,9 +92,7 @@ public class CloudConnectionTests
         s3.Name = "moto";
         s3.Endpoint = good;
         TestEnvironment.FreshDataDir();
-        var dialogs = new FakeDialogs();
-        var vm = new MainWindowViewModel(new AppServices()) { Dialogs = dialogs };
-        await vm.InitializeAsync();
+        var (vm, dialogs) = await OpenWindowAsync(new AppServices());
         dialogs.Answers.Enqueue(s3.BuildProfile());
         await Run(vm.NewConnectionCommand);
         var node = Assert.Single(vm.TreeRoots, n => n.Title == "moto");
@@ -254,7 +242,7 @@ public class CloudConnectionTests
     public async Task Lists_downloads_and_restores_an_older_S3_version()
     {
         var s = await OpenAsync("s3");
-        using (var client = new AmazonS3Client("test", "test", new AmazonS3Config { ServiceURL = S3Profile().Endpoint, ForcePathStyle = true, AuthenticationRegion = "us-east-1" }))
+        using (var client = S3Client())
             await client.PutBucketVersioningAsync(new PutBucketVersioningRequest
             { BucketName = s.Bucket.Container, VersioningConfig = new S3BucketVersioningConfig { Status = VersionStatus.Enabled } });
         await Put(s.Provider, s.At("v.txt"), "one");

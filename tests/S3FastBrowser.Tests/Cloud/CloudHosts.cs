@@ -1,3 +1,4 @@
+using Amazon.S3;
 using S3FastBrowser.Core.Models;
 using S3FastBrowser.Core.Providers;
 using S3FastBrowser.Core.Transfers;
@@ -20,6 +21,9 @@ internal static class CloudHosts
         Name = "moto", Kind = ProviderKind.S3, Endpoint = Require("S3FB_TEST_S3_ENDPOINT"), Region = "us-east-1",
         AccessKey = "test", SecretKey = "test", ForcePathStyle = true,
     };
+
+    /// <summary>An SDK client on moto, for what the program does not do itself (versioning, open uploads).</summary>
+    public static AmazonS3Client S3Client() => new("test", "test", new AmazonS3Config { ServiceURL = S3Profile().Endpoint, ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
 
     public static ConnectionProfile AzureProfile() => new()
     {
@@ -82,14 +86,7 @@ internal static class CloudHosts
     }
 
     /// <summary>Waits until every job is in one of <paramref name="states"/> (by default: finished).</summary>
-    public static async Task WaitAsync(IEnumerable<TransferJob> jobs, params TransferState[] states)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!jobs.All(j => states.Length == 0 ? j.IsFinished : states.Contains(j.State)))
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException(string.Join("; ", jobs.Select(j => $"{j.Name}: {j.State} {j.Error}")));
-            await Task.Delay(20);
-        }
-    }
+    public static Task WaitAsync(IEnumerable<TransferJob> jobs, params TransferState[] states) =>
+        TestEnvironment.Until(() => jobs.All(j => states.Length == 0 ? j.IsFinished : states.Contains(j.State)),
+            () => string.Join("; ", jobs.Select(j => $"{j.Name}: {j.State} {j.Error}")));
 }

@@ -1,4 +1,3 @@
-using Amazon.S3;
 using S3FastBrowser.Core.Models;
 using S3FastBrowser.Core.Providers;
 using S3FastBrowser.Core.Transfers;
@@ -35,7 +34,7 @@ public class TransferTests
     /// <summary>Ids of the multipart uploads still open in the bucket.</summary>
     private static async Task<List<string>> PendingUploads(string bucket)
     {
-        using var client = new AmazonS3Client("test", "test", new AmazonS3Config { ServiceURL = S3Profile().Endpoint, ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
+        using var client = S3Client();
         return (await client.ListMultipartUploadsAsync(bucket)).MultipartUploads?.Select(u => u.UploadId).ToList() ?? [];
     }
 
@@ -126,11 +125,7 @@ public class TransferTests
         var file = Path.Combine(TestEnvironment.NewFolder(), "big.bin");
         var data = WriteFile(file, 12 * MB);
         var job = Assert.Single(await EnqueueAsync(manager, [Source(Local, await LocalItem(file))], s3, bucket));
-        for (var i = 0; job.Checkpoint is not { } c || PartsOf(c) == 0; i++)
-        {
-            Assert.True(i < 3000, "no part was sent");
-            await Task.Delay(10);
-        }
+        await TestEnvironment.Until(() => job.Checkpoint is { } c && PartsOf(c) > 0, () => "no part was sent");
         if (!pause) return (job, data);
         manager.Pause(job);
         await WaitAsync([job], TransferState.Paused);

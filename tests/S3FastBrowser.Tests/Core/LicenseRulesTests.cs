@@ -17,13 +17,17 @@ public class LicenseRulesTests
         Assert.Equal(expected, LicenseKey.Check(key, DateTimeOffset.UtcNow).Status);
     }
 
+    /// <summary>A well-formed key whose signature (all zeros) is not the vendor's.</summary>
+    internal static string ForeignSignedKey()
+    {
+        var body = Encoding.UTF8.GetBytes("{\"v\":1,\"id\":\"X\",\"product\":\"s3fastbrowser\",\"live\":true,\"expires_at\":\"2099-01-01T00:00:00Z\"}");
+        return $"{LicenseKey.Prefix}.{B64(body)}.{B64(new byte[64])}";
+    }
+
     [Fact]
     public void Well_formed_key_with_a_foreign_signature_is_refused()
     {
-        var body = Encoding.UTF8.GetBytes("{\"v\":1,\"id\":\"X\",\"product\":\"s3fastbrowser\",\"live\":true,\"expires_at\":\"2099-01-01T00:00:00Z\"}");
-        var key = $"{LicenseKey.Prefix}.{B64(body)}.{B64(new byte[64])}";
-
-        var check = LicenseKey.Check(key, DateTimeOffset.UtcNow);
+        var check = LicenseKey.Check(ForeignSignedKey(), DateTimeOffset.UtcNow);
 
         Assert.Equal(LicenseStatus.BadSignature, check.Status);
         Assert.False(check.IsValid);
