@@ -49,6 +49,9 @@ public sealed partial class TransfersViewModel : ObservableObject
     private bool _hasResumable;
 
     [ObservableProperty]
+    private bool _hasCancelable;
+
+    [ObservableProperty]
     private TransferItemViewModel? _selectedItem;
 
     public TransfersViewModel(TransferManager manager)
@@ -128,6 +131,7 @@ public sealed partial class TransfersViewModel : ObservableObject
 
         HasActive = active + queued > 0;
         HasResumable = paused + failed > 0;
+        HasCancelable = active + queued + paused > 0;
         // Progress covers only jobs still in _active: 300 of 1200 bytes gives 25. With no bytes
         // known it reads 0 while work is pending, otherwise 100.
         OverallProgress = total > 0 ? done * 100.0 / total : HasActive ? 0 : 100;

@@ -106,7 +106,7 @@ public sealed partial class TreeNodeViewModel : ObservableObject
         Children.Clear();
         foreach (var item in folders.OrderBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase))
             Children.Add(item.Type == StorageItemType.Container
-                ? new TreeNodeViewModel(Drive, item.Path, TreeNodeKind.Container)
+                ? new TreeNodeViewModel(Drive, item.Path, TreeNodeKind.Container) { Title = item.Name }
                 : new TreeNodeViewModel(Drive, item.Path.AsDirectory(), TreeNodeKind.Folder));
     }
 }

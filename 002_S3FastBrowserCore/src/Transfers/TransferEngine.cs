@@ -367,15 +367,23 @@ public sealed class TransferEngine(MemoryBudget budget)
     private async Task PaceAsync(long bytes, double limitMBps, CancellationToken ct)
     {
         if (limitMBps <= 0) return;
-        long wait;
+        long wait, booked;
         lock (_paceLock)
         {
             var now = Environment.TickCount64;
             var start = Math.Max(now, _paceNext);
-            _paceNext = start + (long)(bytes * 1000 / (limitMBps * PartSizing.MB));
+            booked = (long)(bytes * 1000 / (limitMBps * PartSizing.MB));
+            _paceNext = start + booked;
             wait = start - now;
         }
-        if (wait > 0) await Task.Delay(TimeSpan.FromMilliseconds(wait), ct).ConfigureAwait(false);
+        if (wait <= 0) return;
+        try { await Task.Delay(TimeSpan.FromMilliseconds(wait), ct).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            // A pause or cancel gives the time back, so a resumed transfer does not wait for it.
+            lock (_paceLock) _paceNext -= booked;
+            throw;
+        }
     }
 
     // ---- verification ----

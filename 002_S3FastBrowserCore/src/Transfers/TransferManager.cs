@@ -260,6 +260,8 @@ public sealed class TransferManager
         finally
         {
             lock (_lock) _running--;
+            // The store keeps only unfinished jobs, so a finished one is not restored and run again.
+            try { Flush(); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             Pump();
         }
     }

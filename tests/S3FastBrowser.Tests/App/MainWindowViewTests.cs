@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -48,7 +49,21 @@ public class MainWindowViewTests
         vm.SelectedItem = vm.Items.Single(i => i.Name == "t.csv");
         await vm.QueryCommand.ExecuteAsync(null);
         window.UpdateLayout();
-        Assert.Same(vm.ActiveQuery, window.GetVisualDescendants().OfType<QueryTabView>().Single(v => v.IsEffectivelyVisible).DataContext);
+        var view = window.GetVisualDescendants().OfType<QueryTabView>().Single(v => v.IsEffectivelyVisible);
+        Assert.Same(vm.ActiveQuery, view.DataContext);
+
+        // A click on Run runs the editor's selection, which the click must not clear first.
+        var tab = vm.ActiveQuery!;
+        tab.Sql = "SELECT 1 AS first;\nSELECT 2 AS second";
+        var editor = view.FindControl<TextBox>("Editor")!;
+        editor.Focus();
+        (editor.SelectionStart, editor.SelectionEnd) = (tab.Sql.IndexOf("SELECT 2"), tab.Sql.Length);
+        var run = view.FindControl<Button>("RunButton")!;
+        var at = run.TranslatePoint(new Point(run.Bounds.Width / 2, run.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        await tab.RunCommand.ExecutionTask!;
+        Assert.Equal("second", Assert.Single(tab.Columns).Name);
         window.Close();
     }
 }

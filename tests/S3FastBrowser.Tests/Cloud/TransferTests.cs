@@ -178,6 +178,20 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task A_finished_job_is_no_longer_in_the_saved_store()
+    {
+        var (s3, bucket) = await CreateAsync("s3");
+        var manager = new TransferManager(() => Settings(limitMBps: 4));
+        var (job, _) = await PausedUploadAsync(manager, s3, bucket, pause: false);
+        Assert.Contains(TransferStore.Load(), r => r.Id == job.Id); // saved at its first checkpoint
+
+        await WaitAsync([job]);
+
+        Assert.Equal(TransferState.Completed, job.State);
+        await TestEnvironment.Until(() => TransferStore.Load().All(r => r.Id != job.Id), () => "the finished job is still saved");
+    }
+
+    [Fact]
     public async Task Conflict_mode_skip_leaves_an_existing_file_alone()
     {
         var (azure, container) = await CreateAsync("azure");
