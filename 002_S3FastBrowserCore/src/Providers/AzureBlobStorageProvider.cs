@@ -374,7 +374,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
 
         // URL ohne Abfrageteil (keine SAS anzeigen).
         var url = path.IsDirectory
-            ? Container(path.Container).Uri + "/" + path.Key
+            ? Container(path.Container).Uri.GetLeftPart(UriPartial.Path) + "/" + path.Key
             : Blob(path).Uri.ToString();
         // Everything after "?" is cut, so a SAS in the client URI never shows up in the
         // properties.

@@ -94,9 +94,11 @@ public sealed class LocalStorageProvider : IStorageProvider
         fullPath = Path.GetFullPath(fullPath);
         // The longest matching root wins, so a path under the home directory maps to the home
         // container rather than to "/"; with no match the volume root of the path itself is used.
+        // A root matches only up to a separator, so /home/ann2 is not taken for a path in /home/ann.
         var root = GetRoots()
             .Select(r => r.Path)
-            .Where(r => fullPath.StartsWith(r, PathComparison))
+            .Where(r => fullPath.StartsWith(r, PathComparison) && (fullPath.Length == r.Length
+                || Path.EndsInDirectorySeparator(r) || fullPath[r.Length] == Path.DirectorySeparatorChar))
             .OrderByDescending(r => r.Length)
             .FirstOrDefault()
             ?? Path.GetPathRoot(fullPath)

@@ -476,7 +476,7 @@ public sealed class S3StorageProvider : IStorageProvider
     private const long MaxSingleCopySize = 5L * 1024 * 1024 * 1024;
     /// <summary>
     /// 512 MiB parts keep the part count well under the 10,000-part cap for large objects. Example:
-    /// 6 GiB gives 12 parts.
+    /// 6 GiB gives 12 parts; objects too large for that get larger parts from PartSizing.
     /// </summary>
     private const long CopyPartSize = 512L * 1024 * 1024;
 
@@ -517,7 +517,8 @@ public sealed class S3StorageProvider : IStorageProvider
         // the parts themselves carry only bytes.
         upload.Apply(init, false);
         var initResponse = await client.InitiateMultipartUploadAsync(init, ct).ConfigureAwait(false);
-        var parts = PartSizing.Count(size, CopyPartSize);
+        var partSize = PartSizing.Choose(size, CopyPartSize, ProviderKind.S3);
+        var parts = PartSizing.Count(size, partSize);
         var etags = new PartETag[parts];
         try
         {
@@ -525,10 +526,10 @@ public sealed class S3StorageProvider : IStorageProvider
                 new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = ct },
                 async (i, token) =>
                 {
-                    var first = i * CopyPartSize;
+                    var first = i * partSize;
                     // The last part is shortened to the end of the object; LastByte is inclusive.
                     // Example: size 600 MiB gives part 2 spanning 512 MiB to 600 MiB - 1.
-                    var last = Math.Min(size, first + CopyPartSize) - 1;
+                    var last = Math.Min(size, first + partSize) - 1;
                     var r = await client.CopyPartAsync(new CopyPartRequest
                     {
                         SourceBucket = src.Container, SourceKey = src.Key, SourceVersionId = sourceVersionId,

@@ -112,8 +112,9 @@ public sealed class DuckDbSession : IDisposable
     private void ApplyProxy(QueryProxy? proxy, bool azure)
     {
         // An empty key stands for "no proxy", so a session that never had one skips the reset, and
-        // the azure flag is part of the key so switching target kind reapplies the Azure settings.
-        string key = proxy == null ? string.Empty : $"{proxy.Address}|{proxy.User}|{azure}";
+        // the azure flag is part of the key so switching target kind reapplies the Azure settings;
+        // the password is part of it too, so a changed password is applied.
+        string key = proxy == null ? string.Empty : $"{proxy.Address}|{proxy.User}|{proxy.Password}|{azure}";
 
         if (key == _proxyKey)
             return;
@@ -124,6 +125,9 @@ public sealed class DuckDbSession : IDisposable
             // applied.
             if (_proxyKey != null)
                 Run("SET http_proxy = ''");
+            // The Azure extension keeps its own proxy, which is cleared as well once it is loaded.
+            if (_proxyKey != null && _loaded.Contains("azure"))
+                Run("SET azure_http_proxy = ''");
         }
         else
         {

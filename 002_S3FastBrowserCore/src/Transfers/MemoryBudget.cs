@@ -47,7 +47,8 @@ public sealed class MemoryBudget
             tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
             node = _waiters.AddLast((amount, tcs));
             if (ct.CanBeCanceled)
-                ct.Register(() =>
+            {
+                var registration = ct.Register(() =>
                 {
                     lock (_lock)
                     {
@@ -60,6 +61,9 @@ public sealed class MemoryBudget
                         Pump();
                     }
                 });
+                // Once granted or cancelled, the waiter no longer stays attached to the token.
+                tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+            }
         }
         return tcs.Task;
     }

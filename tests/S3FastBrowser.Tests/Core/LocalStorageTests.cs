@@ -28,6 +28,14 @@ public class LocalStorageTests
     }
 
     [Fact]
+    public void A_path_beside_the_home_folder_whose_name_extends_it_keeps_its_own_folder()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var beside = home + "2" + Path.DirectorySeparatorChar + "a.txt";
+        Assert.Equal(beside, LocalStorageProvider.ToPhysical(LocalStorageProvider.FromPhysical(beside)));
+    }
+
+    [Fact]
     public async Task Engine_copies_a_local_file_whole()
     {
         var dir = TestEnvironment.NewFolder();
