@@ -8,7 +8,7 @@ namespace S3FastBrowser.App.ViewModels;
 /// <summary>A representation of a drive in the drive panel: a local drive or a cloud connection.</summary>
 public sealed partial class DriveViewModel : ObservableObject
 {
-    private readonly Func<IStorageProvider>? _factory;
+    private readonly Func<ConnectionProfile, IStorageProvider>? _factory;
     private IStorageProvider? _provider;
 
     [ObservableProperty] private string _name;
@@ -17,7 +17,7 @@ public sealed partial class DriveViewModel : ObservableObject
     /// Either provider or factory is set: local drives pass a ready provider, connections a factory
     /// that opens on first use.
     /// </summary>
-    private DriveViewModel(string name, ProviderKind kind, ConnectionProfile? profile, IStorageProvider? provider, Func<IStorageProvider>? factory)
+    private DriveViewModel(string name, ProviderKind kind, ConnectionProfile? profile, IStorageProvider? provider, Func<ConnectionProfile, IStorageProvider>? factory)
     {
         _name = name;
         Kind = kind;
@@ -30,7 +30,7 @@ public sealed partial class DriveViewModel : ObservableObject
         new(Loc.Get("drive_local"), ProviderKind.Local, null, local, null);
 
     public static DriveViewModel ForConnection(ConnectionProfile profile) =>
-        new(profile.Name, profile.Kind, profile, null, () => ProviderFactory.Create(profile));
+        new(profile.Name, profile.Kind, profile, null, ProviderFactory.Create);
 
     public ProviderKind Kind { get; }
     public ConnectionProfile? Profile { get; private set; }
@@ -64,10 +64,10 @@ public sealed partial class DriveViewModel : ObservableObject
     };
 
     /// <summary>
-    /// Created on first access from the factory; a local drive always has a provider, so the
-    /// factory is only reached for connections.
+    /// Created on first access from the factory with the current profile; a local drive always has
+    /// a provider, so the factory is only reached for connections.
     /// </summary>
-    public IStorageProvider Provider => _provider ??= _factory!();
+    public IStorageProvider Provider => _provider ??= _factory!(Profile!);
 
     /// <summary>
     /// Replaces the profile and drops the open provider so the next access to Provider builds a new

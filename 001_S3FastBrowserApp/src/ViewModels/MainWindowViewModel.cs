@@ -996,9 +996,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // If we already show exactly that folder, the loaded listing is the answer.
         if (destDrive == CurrentDrive && destDir == CurrentPath && !IsSearchMode)
         {
-            // When the destination is the folder on screen, the names are matched by exact case
-            // against the listing instead of asking the provider.
-            var names = Items.Select(i => i.Name).ToHashSet(StringComparer.Ordinal);
+            // When the destination is the folder on screen, the names are matched against the
+            // listing instead of asking the provider, ignoring case where the local disk does.
+            var names = Items.Select(i => i.Name).ToHashSet(destDrive.IsLocal && (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS())
+                ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
             return items.Where(i => names.Contains(i.Name)).Select(i => i.Name).ToList();
         }
 
@@ -1195,6 +1196,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 // S3/Azure have no rename: copy to the new name, then delete the
                 // original, using the same engine as every other move (it verifies the copy).
+                // A name that is taken is replaced only when the user chooses so, as in a copy.
+                var parent = item.Item.Path.Parent;
+                if (await item.Drive.Provider.GetItemAsync(parent.Child(name, item.IsDirectory)) != null
+                    && await Dialogs.ChooseAsync(Core.Localization.Loc.Get("conflict_title"),
+                        Core.Localization.Loc.F("conflict_msg", 1, FormatAddress(item.Drive, parent), "• " + name),
+                        defaultIndex: 2,
+                        labels: new[] { Core.Localization.Loc.Get("conflict_replace"), Core.Localization.Loc.Get("conflict_skip"), Core.Localization.Loc.Get("common_cancel") }) != 0)
+                    return;
                 await StartCopyAsync(item.Drive, new[] { item.Item }, item.Drive, item.Item.Path.Parent, move: true, rename: name);
             }
         }
@@ -1330,9 +1339,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Drives.Remove(drive);
         var node = TreeRoots.FirstOrDefault(n => n.Drive == drive);
         if (node != null) TreeRoots.Remove(node);
-        // Removing the connection that is open falls back to the local drive.
+        // Removing the connection that is open falls back to the local drive, without recording
+        // the removed one in the history.
         if (CurrentDrive == drive)
-            await NavigateAsync(LocalDrive, StoragePath.Root);
+            await NavigateAsync(LocalDrive, StoragePath.Root, addToHistory: false);
     }
 
     private void SaveConnections()

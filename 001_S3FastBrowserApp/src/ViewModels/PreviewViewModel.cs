@@ -31,6 +31,7 @@ public sealed partial class PreviewViewModel : ObservableObject
 
         Image = null;
         Text = null;
+        IsLoading = false;
 
         if (item is null)
         {
@@ -75,11 +76,14 @@ public sealed partial class PreviewViewModel : ObservableObject
 
             if (isImage)
             {
-                Image = await Task.Run(() =>
+                var image = await Task.Run(() =>
                 {
                     using var ms = new MemoryStream(buffer);
                     return Bitmap.DecodeToWidth(ms, 1200);
                 }, ct);
+                // A selection made while the image was decoding keeps its own preview.
+                if (ct.IsCancellationRequested) return;
+                Image = image;
             }
             else
             {
@@ -96,8 +100,8 @@ public sealed partial class PreviewViewModel : ObservableObject
         }
         finally
         {
-            // A cancelled load leaves the spinner to the call that replaced it, which has already
-            // started its own.
+            // A cancelled load leaves the spinner to the call that replaced it, which cleared it
+            // and sets it again only for its own load.
             if (!ct.IsCancellationRequested) IsLoading = false;
         }
     }

@@ -41,8 +41,8 @@ public sealed partial class ShareLinkViewModel : ObservableObject
         options.Add(Loc.Get("share_custom"));
         ExpiryOptions = options.ToArray();
         // The default is the third preset (24h) when at least three remain. With no presets left,
-        // this is -1.
-        _expiryIndex = Math.Min(2, _presets.Length - 1);
+        // it is the custom entry.
+        _expiryIndex = Math.Max(0, Math.Min(2, _presets.Length - 1));
         _customHours = 48;
     }
 
@@ -134,7 +134,8 @@ public sealed partial class ShareLinkViewModel : ObservableObject
     private async Task CopyAsync()
     {
         await _copyToClipboard(Result);
-        // The copy confirmation is prepended, so the expiry text stays visible.
-        Status = (_files.Count == 1 ? Loc.Get("share_copied_one") : Loc.F("share_copied_many", _files.Count)) + " " + Status;
+        // The copy confirmation is prepended once, so the expiry text stays visible.
+        var copied = _files.Count == 1 ? Loc.Get("share_copied_one") : Loc.F("share_copied_many", _files.Count);
+        if (!Status.StartsWith(copied, StringComparison.Ordinal)) Status = copied + " " + Status;
     }
 }

@@ -219,6 +219,18 @@ public class LocalExplorerTests
     }
 
     [AvaloniaFact]
+    public async Task A_share_link_on_a_drive_without_a_maximum_validity_is_refused_with_a_message()
+    {
+        var c = await OpenAsync();
+        var share = new ShareLinkViewModel([Item(c.Vm, "a.txt")], c.Dialogs.SetClipboardTextAsync);
+
+        await share.GenerateCommand.ExecuteAsync(null);
+
+        Assert.True(share.IsError);
+        Assert.StartsWith(S3FastBrowser.Core.Localization.Loc.Get("share_invalid_validity"), share.Status);
+    }
+
+    [AvaloniaFact]
     public async Task Selection_text_preview_of_text_and_image_and_the_pane_toggles()
     {
         var c = await OpenAsync();
@@ -240,6 +252,17 @@ public class LocalExplorerTests
         Select(vm, "dot.png");
         await Until(() => vm.Preview.Image != null);
         Assert.Null(vm.Preview.Text);
+
+        // A folder selected while a file's preview loads takes the spinner down.
+        System.ComponentModel.PropertyChangedEventHandler toFolder = (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.Preview.IsLoading) && vm.Preview.IsLoading) Select(vm, "sub");
+        };
+        vm.Preview.PropertyChanged += toFolder;
+        Select(vm, "a.txt");
+        await Until(() => vm.Preview.Title == "sub");
+        vm.Preview.PropertyChanged -= toFolder;
+        Assert.False(vm.Preview.IsLoading);
 
         Assert.True(vm.ShowTransfers);
         vm.ToggleTransfersCommand.Execute(null);

@@ -64,6 +64,8 @@ public class MainWindowViewTests
         window.MouseUp(at, MouseButton.Left);
         await tab.RunCommand.ExecutionTask!;
         Assert.Equal("second", Assert.Single(tab.Columns).Name);
+        window.KeyPress(Key.F4, RawInputModifiers.Control, PhysicalKey.F4, null);
+        Assert.Empty(vm.QueryTabs);
         window.Close();
     }
 }

@@ -99,9 +99,10 @@ public class CloudConnectionTests
         await Until(() => vm.CurrentDrive == node.Drive && !vm.IsBusy);
         Assert.Equal(good, Assert.Single(new AppServices().Connections).Endpoint);
 
-        dialogs.Answers.Enqueue(new ConnectionDialogViewModel(node.Drive.Profile) { Name = "moto 2" }.BuildProfile());
+        dialogs.Answers.Enqueue(new ConnectionDialogViewModel(node.Drive.Profile) { Name = "moto 2", AccessKey = "other" }.BuildProfile());
         await Run(vm.EditConnectionCommand);
         Assert.Equal("moto 2", node.Title);
+        Assert.EndsWith("|other", node.Drive.Provider.Identity);
         Assert.Equal("moto 2:/", vm.AddressText);
         Assert.Equal("moto 2", Assert.Single(new AppServices().Connections).Name);
 
@@ -157,11 +158,17 @@ public class CloudConnectionTests
         await Run(s.Vm.NewFolderCommand);
         Assert.Contains(s.Vm.Items, i => i.Name == "new" && i.IsDirectory);
 
+        // A taken name is kept while its replace prompt goes unanswered.
+        await Put(s.Provider, s.At("b.txt"), "beta");
+        await Select(s, s.Bucket, "a.txt");
+        s.Dialogs.Answers.Enqueue("b.txt");
+        await Run(s.Vm.RenameCommand);
         await Select(s, s.Bucket, "a.txt");
         s.Dialogs.Answers.Enqueue("renamed.txt");
         await Run(s.Vm.RenameCommand);
         await Until(() => s.Vm.Items.Any(i => i.Name == "renamed.txt") && s.Vm.Items.All(i => i.Name != "a.txt"));
         Assert.Equal("alpha", await Text(s, "renamed.txt"));
+        Assert.Equal("beta", await Text(s, "b.txt"));
 
         foreach (var name in new[] { "renamed.txt", "dir" })
         {
@@ -169,7 +176,7 @@ public class CloudConnectionTests
             s.Dialogs.Answers.Enqueue(true);
             await Run(s.Vm.DeleteCommand);
         }
-        Assert.Equal(["new"], s.Vm.Items.Select(i => i.Name));
+        Assert.Equal(["new", "b.txt"], s.Vm.Items.Select(i => i.Name));
         Assert.Null(await s.Provider.GetItemAsync(s.At("dir/b.txt")));
     }
 
