@@ -35,7 +35,7 @@ public sealed class LocString : INotifyPropertyChanged
 }
 
 /// <summary>
-/// `{loc:T Tabs.AddAccount}` — resolves at XAML-construction time but
+/// `{loc:T tb_search}` — resolves at XAML-construction time but
 /// stays wired to Loc.LanguageChanged for the rest of the window's life.
 /// </summary>
 public sealed class TExtension : MarkupExtension
@@ -46,11 +46,10 @@ public sealed class TExtension : MarkupExtension
 
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-        var binding = new Binding(nameof(LocString.Value))
+        return new Binding(nameof(LocString.Value))
         {
             Source = LocString.For(Key),
             Mode = BindingMode.OneWay,
         };
-        return binding;
     }
 }

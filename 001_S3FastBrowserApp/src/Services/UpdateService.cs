@@ -28,15 +28,15 @@ public sealed class UpdateService
         typeof(UpdateService).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "UpdateFeedUrl")?.Value;
 
-    private readonly AppServices _s;
-    public UpdateService(AppServices services) { _s = services; }
+    private readonly AppServices _services;
+    public UpdateService(AppServices services) { _services = services; }
 
     /// <summary>User override wins; otherwise the feed baked into this build.</summary>
     public Uri? Feed
     {
         get
         {
-            var raw = string.IsNullOrWhiteSpace(_s.Settings.UpdateFeedUrl) ? BuiltInFeed : _s.Settings.UpdateFeedUrl;
+            var raw = string.IsNullOrWhiteSpace(_services.Settings.UpdateFeedUrl) ? BuiltInFeed : _services.Settings.UpdateFeedUrl;
             return Uri.TryCreate(raw, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps ? u : null;
         }
     }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using S3FastBrowser.Core.Models;
 using StoragePath = S3FastBrowser.Core.Models.StoragePath;
 

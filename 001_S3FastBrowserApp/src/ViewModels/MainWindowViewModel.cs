@@ -825,7 +825,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (CurrentDrive == null) return;
 
-        var osFiles = Array.Empty<string>() as IReadOnlyList<string>;
+        IReadOnlyList<string> osFiles = Array.Empty<string>();
         string? osText = null;
         try
         {
@@ -1045,15 +1045,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Nothing is scheduled while a listing or search is running, or while no drive is open.
         if (CurrentDrive == null || IsSearchMode || IsBusy) return;
         // Only refresh when this job actually changed what we are showing.
-        var dest = CurrentDrive.Provider;
+        var shownProvider = CurrentDrive.Provider;
         // A reload is needed when a job wrote directly into the shown folder, removed a source
         // from it by moving, or wrote somewhere deeper below it. The deeper case only counts when
         // no listed folder already contains the written path, that is, when a new top-level entry
         // may have appeared.
         var shows =
-            (job.Destination == dest && job.DestinationPath.Parent == CurrentPath) ||
-            (job.DeleteSource && job.Source == dest && job.SourcePath.Parent == CurrentPath) ||
-            (job.Destination == dest && job.DestinationPath.IsInside(CurrentPath) && !Items.Any(i => job.DestinationPath.IsInside(i.Item.Path.AsDirectory())));
+            (job.Destination == shownProvider && job.DestinationPath.Parent == CurrentPath) ||
+            (job.DeleteSource && job.Source == shownProvider && job.SourcePath.Parent == CurrentPath) ||
+            (job.Destination == shownProvider && job.DestinationPath.IsInside(CurrentPath) && !Items.Any(i => job.DestinationPath.IsInside(i.Item.Path.AsDirectory())));
         if (shows) ScheduleRefresh();
     }
 
@@ -1241,7 +1241,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private async Task ShareLinkAsync()
     {
         var items = Selection.Where(i => !i.IsDirectory).ToList();
-        if (items.Count == 0 || items[0].Drive.Provider.MaxShareLinkValidity is not { } max) return;
+        if (items.Count == 0 || items[0].Drive.Provider.MaxShareLinkValidity is null) return;
         await Dialogs.ShowShareLinkAsync(new ShareLinkViewModel(items, Dialogs.SetClipboardTextAsync));
     }
 

@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using S3FastBrowser.App.Services;
@@ -47,9 +45,8 @@ public sealed partial class PreviewViewModel : ObservableObject
 
         if (item.IsDirectory) return;
 
-        var lower = item.Name;
-        var isImage = MimeTypes.IsImage(lower) && item.Item.Size <= MaxImageBytes;
-        var isText = MimeTypes.IsText(lower);
+        var isImage = MimeTypes.IsImage(item.Name) && item.Item.Size <= MaxImageBytes;
+        var isText = MimeTypes.IsText(item.Name);
 
         if (!isImage && !isText)
         {
@@ -62,7 +59,6 @@ public sealed partial class PreviewViewModel : ObservableObject
         // for the ones skipped.
         try
         {
-            // Δ ολισθαίνει: δεν κατεβάζουμε σε κάθε ενεργό-στοιχείο-αλλαγή.
             await Task.Delay(150, ct);
             IsLoading = true;
             // Reads at most 25 MiB for images or 256 KiB for text; the cast is safe because both

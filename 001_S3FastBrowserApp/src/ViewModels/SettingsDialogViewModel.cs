@@ -16,7 +16,7 @@ namespace S3FastBrowser.App.ViewModels;
 /// </summary>
 public sealed partial class SettingsDialogViewModel : ObservableObject
 {
-    private TransferSettings m_current;
+    private TransferSettings _current;
 
     [ObservableProperty] private decimal _partSizeMB;
     [ObservableProperty] private decimal _parallelParts;
@@ -56,7 +56,7 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
 
     public SettingsDialogViewModel(TransferSettings current, LicenseViewModel license)
     {
-        m_current = current;
+        _current = current;
         License = license;
 
         Themes = [Loc.Get("theme_system"), Loc.Get("theme_light"), Loc.Get("theme_dark")];
@@ -65,37 +65,37 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
         languages.AddRange(Loc.Languages.Select(l => l.Label));
         Languages = [.. languages];
 
-        PartSizeMB = m_current.PartSizeMB;
-        ParallelParts = m_current.ParallelParts;
-        ParallelFiles = m_current.ParallelFiles;
-        MaxBufferMemoryMB = m_current.MaxBufferMemoryMB;
-        MaxRetries = m_current.MaxRetries;
-        BandwidthLimitMBps = (decimal)m_current.BandwidthLimitMBps;
-        VerifyIntegrity = m_current.VerifyIntegrity;
-        ShowHiddenLocalFiles = m_current.ShowHiddenLocalFiles;
-        ThemeIndex = m_current.Theme switch { "Light" => 1, "Dark" => 2, _ => 0 };
+        PartSizeMB = _current.PartSizeMB;
+        ParallelParts = _current.ParallelParts;
+        ParallelFiles = _current.ParallelFiles;
+        MaxBufferMemoryMB = _current.MaxBufferMemoryMB;
+        MaxRetries = _current.MaxRetries;
+        BandwidthLimitMBps = (decimal)_current.BandwidthLimitMBps;
+        VerifyIntegrity = _current.VerifyIntegrity;
+        ShowHiddenLocalFiles = _current.ShowHiddenLocalFiles;
+        ThemeIndex = _current.Theme switch { "Light" => 1, "Dark" => 2, _ => 0 };
         // FindIndex returns -1 for a language code not in Loc.Languages (including "auto"), and
         // the +1 turns that into index 0, the "auto" entry that heads the list.
-        LanguageIndex = Loc.Languages.ToList().FindIndex(l => l.Code == m_current.Language) + 1;
+        LanguageIndex = Loc.Languages.ToList().FindIndex(l => l.Code == _current.Language) + 1;
 
         ProxyModes = [Loc.Get("proxy_system"), Loc.Get("proxy_none"), Loc.Get("proxy_manual")];
-        ProxyModeIndex = (int)m_current.ProxyMode;
-        ProxyUrl = m_current.ProxyUrl ?? string.Empty;
-        ProxyBypass = m_current.ProxyBypass ?? string.Empty;
-        ProxyUser = m_current.ProxyUser ?? string.Empty;
-        ProxyPassword = m_current.ProxyPassword ?? string.Empty;
-        CheckForUpdates = m_current.CheckForUpdates;
+        ProxyModeIndex = (int)_current.ProxyMode;
+        ProxyUrl = _current.ProxyUrl ?? string.Empty;
+        ProxyBypass = _current.ProxyBypass ?? string.Empty;
+        ProxyUser = _current.ProxyUser ?? string.Empty;
+        ProxyPassword = _current.ProxyPassword ?? string.Empty;
+        CheckForUpdates = _current.CheckForUpdates;
         Error = string.Empty;
 
-        _storedCopilotKey = m_current.Copilot.ApiKey;
+        _storedCopilotKey = _current.Copilot.ApiKey;
         CopilotProviders = [.. Enum.GetValues<CopilotProvider>().Select(CopilotSettings.ProviderName)];
         // Assigns the field, not the property, so the provider-change handler does not run during
         // construction and overwrite the saved model and base URL with defaults.
-        _copilotProviderIndex = (int)m_current.Copilot.Provider;
-        CopilotModel = m_current.Copilot.EffectiveModel;
-        CopilotBaseUrl = m_current.Copilot.EffectiveBaseUrl;
+        _copilotProviderIndex = (int)_current.Copilot.Provider;
+        CopilotModel = _current.Copilot.EffectiveModel;
+        CopilotBaseUrl = _current.Copilot.EffectiveBaseUrl;
         CopilotApiKey = string.Empty;
-        CopilotSendSampleRows = m_current.Copilot.SendSampleRows;
+        CopilotSendSampleRows = _current.Copilot.SendSampleRows;
         CopilotTestResult = string.Empty;
     }
 
@@ -134,13 +134,13 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
     partial void OnCopilotProviderIndexChanged(int value)
     {
         var provider = SelectedCopilotProvider;
-        var isSaved = provider == m_current.Copilot.Provider;
-        CopilotModel = isSaved ? m_current.Copilot.EffectiveModel : CopilotSettings.DefaultModel(provider);
-        CopilotBaseUrl = isSaved ? m_current.Copilot.EffectiveBaseUrl : CopilotSettings.DefaultBaseUrl(provider);
+        var isSaved = provider == _current.Copilot.Provider;
+        CopilotModel = isSaved ? _current.Copilot.EffectiveModel : CopilotSettings.DefaultModel(provider);
+        CopilotBaseUrl = isSaved ? _current.Copilot.EffectiveBaseUrl : CopilotSettings.DefaultBaseUrl(provider);
         CopilotApiKey = string.Empty;
         // The stored key belongs to the saved provider only; any other provider starts with no
         // key, so a key is never carried over to a different provider.
-        SetStoredCopilotKey(isSaved ? m_current.Copilot.ApiKey : null);
+        SetStoredCopilotKey(isSaved ? _current.Copilot.ApiKey : null);
         CopilotTestResult = string.Empty;
     }
 
@@ -164,7 +164,7 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
             // Typed → replaces; untouched → the stored key.
             ApiKey = string.IsNullOrWhiteSpace(CopilotApiKey) ? _storedCopilotKey : CopilotApiKey.Trim(),
             SendSampleRows = CopilotSendSampleRows,
-            AcceptedDisclosure = m_current.Copilot.AcceptedDisclosure
+            AcceptedDisclosure = _current.Copilot.AcceptedDisclosure
         };
     }
 
@@ -248,7 +248,7 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
     /// <summary>Applies the dialog state onto a copy of the current <see cref="TransferSettings"/>.</summary>
     public TransferSettings Build()
     {
-        var current = m_current.Clone();
+        var current = _current.Clone();
         // Each numeric field is clamped before the cast to int, so out-of-range entries are saved
         // at the nearest bound; for example a part size of 2 becomes 5 and 5000 becomes 4000.
         current.PartSizeMB = (int)Math.Clamp(PartSizeMB, 5, 4000);
@@ -262,7 +262,7 @@ public sealed partial class SettingsDialogViewModel : ObservableObject
         current.VerifyIntegrity = VerifyIntegrity;
         current.ShowHiddenLocalFiles = ShowHiddenLocalFiles;
         current.Theme = ThemeIndex switch { 1 => "Light", 2 => "Dark", _ => "System" };
-        current.Language = LanguageIndex <= 0 ? "auto" : Loc.Languages[LanguageIndex - 1].Code;
+        current.Language = LanguageIndex <= 0 ? Loc.Auto : Loc.Languages[LanguageIndex - 1].Code;
         // The cast relies on the order of ProxyModes matching the ProxyMode enum values, the same
         // order the constructor uses when reading the mode.
         current.ProxyMode = (ProxyMode)ProxyModeIndex;

@@ -15,7 +15,7 @@ public sealed partial class ShareLinkViewModel : ObservableObject
 {
     readonly IReadOnlyList<FileItemViewModel> _files;
     readonly Func<string, Task> _copyToClipboard;
-    readonly (string Label, TimeSpan Value)[] _presets;
+    readonly (string Key, TimeSpan Value)[] _presets;
     readonly TimeSpan _max;
 
     static readonly (string Key, TimeSpan Value)[] AllPresets =
@@ -37,7 +37,7 @@ public sealed partial class ShareLinkViewModel : ObservableObject
         // Presets longer than the provider allows are dropped, so the custom entry always sits at
         // index _presets.Length.
         _presets = AllPresets.Where(p => p.Value <= _max).ToArray();
-        var options = new List<string>(_presets.Select(p => Loc.Get(p.Label)));
+        var options = new List<string>(_presets.Select(p => Loc.Get(p.Key)));
         options.Add(Loc.Get("share_custom"));
         ExpiryOptions = options.ToArray();
         // The default is the third preset (24h) when at least three remain. With no presets left,

@@ -19,7 +19,7 @@ namespace S3FastBrowser.App.ViewModels;
 public sealed partial class TransfersViewModel : ObservableObject
 {
     /// <summary>Maximum number of rows kept; older completed or cancelled jobs roll off.</summary>
-    private const int MaxVisibleFinished = 5000;
+    private const int MaxRows = 5000;
 
     private readonly TransferManager _manager;
     private readonly DispatcherTimer _timer;
@@ -87,7 +87,7 @@ public sealed partial class TransfersViewModel : ObservableObject
             if (!_active.Contains(vm)) _active.Add(vm);
         }
 
-        if (Items.Count > MaxVisibleFinished)
+        if (Items.Count > MaxRows)
             TrimFinished();
 
         double speed = 0;
@@ -122,10 +122,10 @@ public sealed partial class TransfersViewModel : ObservableObject
 
         // Completed and failed counts come from all rows, because finished jobs are no longer in
         // _active.
-        int done2 = 0, failed = 0;
+        int completed = 0, failed = 0;
         foreach (var v in Items)
         {
-            if (v.Job.State == TransferState.Completed) done2++;
+            if (v.Job.State == TransferState.Completed) completed++;
             else if (v.Job.State == TransferState.Failed) failed++;
         }
 
@@ -137,7 +137,7 @@ public sealed partial class TransfersViewModel : ObservableObject
         OverallProgress = total > 0 ? done * 100.0 / total : HasActive ? 0 : 100;
         Summary = Items.Count == 0
             ? Loc.Get("transfers_none")
-            : Loc.F("transfers_summary", active, queued, done2) +
+            : Loc.F("transfers_summary", active, queued, completed) +
               (paused > 0 ? " · " + Loc.F("transfers_paused", paused) : "") +
               (failed > 0 ? " · " + Loc.F("transfers_failed", failed) : "") +
               (speed > 0 ? " · " + S3FastBrowser.App.Services.Format.Speed(speed) : "");
@@ -145,11 +145,11 @@ public sealed partial class TransfersViewModel : ObservableObject
 
     /// <summary>
     /// Removes the oldest completed or cancelled entries until the list is back
-    /// within <see cref="MaxVisibleFinished"/> rows.
+    /// within <see cref="MaxRows"/> rows.
     /// </summary>
     private void TrimFinished()
     {
-        int overflow = Items.Count - MaxVisibleFinished;
+        int overflow = Items.Count - MaxRows;
         // Scans from the front, where the oldest rows sit. Running, queued, paused and failed rows
         // are kept, so the list can stay above the limit if too few rows are completed or
         // cancelled.

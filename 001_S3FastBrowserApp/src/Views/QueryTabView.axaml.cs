@@ -21,13 +21,13 @@ public partial class QueryTabView : UserControl
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
-        if (_vm != null) _vm.PropertyChanged -= OnViewModelChanged;
+        if (_vm != null) _vm.PropertyChanged -= OnViewModelPropertyChanged;
         _vm = DataContext as QueryTabViewModel;
-        if (_vm != null) _vm.PropertyChanged += OnViewModelChanged;
+        if (_vm != null) _vm.PropertyChanged += OnViewModelPropertyChanged;
         BuildColumns();
     }
 
-    private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(QueryTabViewModel.Columns)) BuildColumns();
     }

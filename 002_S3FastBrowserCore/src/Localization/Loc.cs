@@ -92,9 +92,9 @@ public static class Loc
 
     private static string Detect()
     {
-        var two = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        var code = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
         // A culture outside the list, such as French, falls back to English, not to Portuguese.
-        return Languages.Any(l => l.Code == two) ? two : "en";
+        return Languages.Any(l => l.Code == code) ? code : "en";
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ public sealed class ConnectionProfile
     // Uploads
     public string? UploadStorageClass { get; set; }
     public string? UploadKmsKeyId { get; set; }
-    /// <summary>Raw "key:value" lines applied as metadata to uploads.</summary>
+    /// <summary>Raw "key=value" lines applied as metadata to uploads.</summary>
     public string? UploadMetadata { get; set; }
 
     /// <summary>A copy with the same <see cref="Id"/>.</summary>

@@ -66,8 +66,7 @@ public sealed record StoragePath(string Container, string Key)
         if (other.IsRoot) return true;
         if (!string.Equals(Container, other.Container, StringComparison.Ordinal)) return false;
         if (Key == other.Key) return true;
-        var prefix = other.DirectoryPrefix;
-        return Key.StartsWith(prefix, StringComparison.Ordinal);
+        return Key.StartsWith(other.DirectoryPrefix, StringComparison.Ordinal);
     }
 
     // Only the two components, so ToString does not walk Parent (the root is its own parent).

@@ -1,4 +1,6 @@
 using System.Text.Json.Serialization;
+using S3FastBrowser.Core.Localization;
+using S3FastBrowser.Core.Util;
 
 namespace S3FastBrowser.Core.Models;
 
@@ -12,7 +14,7 @@ public sealed class TransferSettings
     public int PartSizeMB { get; set; } = 16;
 
     [JsonIgnore]
-    public long PartSizeBytes => (long)PartSizeMB * 1024 * 1024;
+    public long PartSizeBytes => PartSizeMB * PartSizing.MB;
 
     /// <summary>Parts of one file transferred at once, 1 - 64.</summary>
     public int ParallelParts { get; set; } = 8;
@@ -29,7 +31,7 @@ public sealed class TransferSettings
     /// <summary>"System", "Light" or "Dark".</summary>
     public string Theme { get; set; } = "System";
     /// <summary>"auto" or a language code of Loc.Languages.</summary>
-    public string Language { get; set; } = "auto";
+    public string Language { get; set; } = Loc.Auto;
 
     public ProxyMode ProxyMode { get; set; } = ProxyMode.System;
     public string? ProxyUrl { get; set; }

@@ -46,7 +46,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
             ? (AccessTier?)null : new AccessTier(profile.UploadStorageClass.Trim());
         _uploadMetadata = UploadMetadata.Parse(profile.UploadMetadata);
         // Blobnamen unveraendert lassen (Schraegstriche nicht kuerzen).
-        var options = new BlobClientOptions((BlobClientOptions.ServiceVersion)32)
+        var options = new BlobClientOptions(BlobClientOptions.ServiceVersion.V2026_10_06)
         {
             TrimBlobNameSlashes = false
         };
@@ -388,7 +388,7 @@ public sealed class AzureBlobStorageProvider : IStorageProvider
         props.Add(new KeyValuePair<string, string>("ETag", p.ETag.ToString().Trim('"')));
         props.Add(new KeyValuePair<string, string>("Content-Type", p.ContentType ?? "-"));
         props.Add(new KeyValuePair<string, string>("Content-MD5",
-            p.ContentHash is { Length: > 0 } md5 ? $"{Convert.ToBase64String(p.ContentHash)} ({Hashes.ToHex(p.ContentHash)})" : Loc.Get("prop_not_set")));
+            p.ContentHash is { Length: > 0 } ? $"{Convert.ToBase64String(p.ContentHash)} ({Hashes.ToHex(p.ContentHash)})" : Loc.Get("prop_not_set")));
         props.Add(new KeyValuePair<string, string>(Loc.Get("prop_blob_type"), p.BlobType.ToString()));
         props.Add(new KeyValuePair<string, string>(Loc.Get("prop_access_tier"), p.AccessTier ?? "-"));
         props.Add(new KeyValuePair<string, string>(Loc.Get("prop_server_encrypted"), Loc.Get(p.IsServerEncrypted ? "common_yes" : "common_no")));

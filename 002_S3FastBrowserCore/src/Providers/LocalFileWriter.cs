@@ -21,7 +21,7 @@ internal sealed class LocalFileWriter : IObjectWriter
     {
         _final = final;
         _request = request;
-        _temp = final + ".s3fb-partial";
+        _temp = final + LocalStorageProvider.PartialSuffix;
         // Resume only applies when a partial already exists; otherwise a fresh partial is created,
         // truncating any leftover.
         _resumed = request.Resume && File.Exists(_temp);

@@ -1,7 +1,6 @@
 namespace S3FastBrowser.Core.Providers;
 
-/// <summary>Everything a provider needs to plan, upload (possibly resuming) and verify one object.
-/// FR-6.4</summary>
+/// <summary>Everything a provider needs to plan, upload (possibly resuming) and verify one object.</summary>
 public sealed record WriteRequest(
     long Size,
     long PartSize,
@@ -20,5 +19,4 @@ public sealed record WriteRequest(
     public string? ResumeToken { get; init; }
 }
 
-/// <summary>FR-6.3, FR-6.6, FR-6.9</summary>
 public sealed record WriteResult(string? ETag, byte[]? StoredMd5, bool ETagIsMd5);

@@ -77,7 +77,7 @@ public sealed class DuckDbSession : IDisposable
     /// Creates the secret a target needs, and points the extensions at the
     /// proxy the application is configured with.
     /// </summary>
-    public void Configure(QueryAccess access, QueryProxy? extensionProxyUrl, QueryProxy? dataProxyUrl)
+    public void Configure(QueryAccess access, QueryProxy? extensionProxy, QueryProxy? dataProxy)
     {
         bool azure = access.Credentials is AzureQueryCredentials;
 
@@ -97,13 +97,13 @@ public sealed class DuckDbSession : IDisposable
             // — extensions.duckdb.org is an internet host — while storage
             // requests must be. So the proxy on the connection flips around
             // every download.
-            ApplyProxy(extensionProxyUrl, azure: false);
+            ApplyProxy(extensionProxy, azure: false);
             Load(extension);
         }
 
         // Always reapply the storage proxy last, since the extension download may have switched
         // it.
-        ApplyProxy(dataProxyUrl, azure);
+        ApplyProxy(dataProxy, azure);
 
         if (access.Credentials is { } credentials)
             Run(QuerySql.CreateSecret(SecretName, credentials));

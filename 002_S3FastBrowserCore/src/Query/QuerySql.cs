@@ -68,46 +68,46 @@ public static class QuerySql
     /// </summary>
     public static string CreateSecret(string name, QueryCredentials credentials)
     {
-        var o = new List<(string Key, string Value)>();
+        var options = new List<(string Key, string Value)>();
         switch (credentials)
         {
             case S3QueryCredentials s3:
-                o.Add(("TYPE", "s3"));
+                options.Add(("TYPE", "s3"));
                 // Falling back to the SDK's chain leaves both null — the chain is
                 // the same one the main client uses, and DuckDB's own provider
                 // chain doesn't reach the default profile.
                 if (!string.IsNullOrEmpty(s3.KeyId))
                 {
-                    o.Add(("KEY_ID", Literal(s3.KeyId)));
+                    options.Add(("KEY_ID", Literal(s3.KeyId)));
                     // A key id without a secret still emits SECRET as an empty literal, so the
                     // statement stays well formed.
-                    o.Add(("SECRET", Literal(s3.Secret ?? "")));
+                    options.Add(("SECRET", Literal(s3.Secret ?? "")));
                 }
                 if (!string.IsNullOrEmpty(s3.SessionToken))
-                    o.Add(("SESSION_TOKEN", Literal(s3.SessionToken)));
-                o.Add(("REGION", Literal(s3.Region)));
+                    options.Add(("SESSION_TOKEN", Literal(s3.SessionToken)));
+                options.Add(("REGION", Literal(s3.Region)));
                 if (!string.IsNullOrEmpty(s3.Endpoint))
-                    o.Add(("ENDPOINT", Literal(s3.Endpoint)));
+                    options.Add(("ENDPOINT", Literal(s3.Endpoint)));
                 // Path style puts the bucket in the URL path, which custom endpoints usually need;
                 // otherwise the bucket is part of the host.
-                o.Add(("URL_STYLE", Literal(s3.PathStyle ? "path" : "vhost")));
-                o.Add(("USE_SSL", s3.UseSsl ? "true" : "false"));
+                options.Add(("URL_STYLE", Literal(s3.PathStyle ? "path" : "vhost")));
+                options.Add(("USE_SSL", s3.UseSsl ? "true" : "false"));
                 break;
 
             case AzureQueryCredentials azure:
-                o.Add(("TYPE", "azure"));
-                o.Add(("CONNECTION_STRING", Literal(azure.ConnectionString)));
+                options.Add(("TYPE", "azure"));
+                options.Add(("CONNECTION_STRING", Literal(azure.ConnectionString)));
                 break;
         }
         // Each known credentials type adds at least TYPE, so an empty list means a type this
         // switch doesn't handle; a null credentials value would throw NullReferenceException here
         // instead.
-        if (o.Count == 0) throw new NotSupportedException(credentials.GetType().Name);
+        if (options.Count == 0) throw new NotSupportedException(credentials.GetType().Name);
 
         // The secret name is quoted as an identifier, so any caller-chosen name is accepted as is.
         var sql = new StringBuilder("CREATE OR REPLACE SECRET ")
             .Append(Identifier(name)).Append(" (");
-        sql.AppendJoin(", ", o.Select(v => v.Key + " " + v.Value));
+        sql.AppendJoin(", ", options.Select(v => v.Key + " " + v.Value));
         return sql.Append(')').ToString();
     }
 

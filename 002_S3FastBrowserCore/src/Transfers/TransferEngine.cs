@@ -285,7 +285,7 @@ public sealed class TransferEngine(MemoryBudget budget)
                     // Writes report once per request, and an SDK that retries a part calls back
                     // again; those calls are remembered and taken back when the part restarts, so
                     // the same bytes are never counted twice.
-                    Action<long>? onWrite = n => { Interlocked.Add(ref reported, n); progress(n); };
+                    Action<long>? onBytes = n => { Interlocked.Add(ref reported, n); progress(n); };
                     void RetryReset()
                     {
                         // This undoes the progress already reported by a failed attempt before its
@@ -313,10 +313,10 @@ public sealed class TransferEngine(MemoryBudget budget)
                         }
 
                         await PaceAsync(length, settings.BandwidthLimitMBps, token).ConfigureAwait(false);
-                        await Retry.RunAsync(() => { if (countOnRead) RetryReset(); return source.ReadRangeAsync(sourcePath, offset, buffer.AsMemory(0, length), countOnRead ? onWrite : null, token); }, settings.MaxRetries, token).ConfigureAwait(false);
+                        await Retry.RunAsync(() => { if (countOnRead) RetryReset(); return source.ReadRangeAsync(sourcePath, offset, buffer.AsMemory(0, length), countOnRead ? onBytes : null, token); }, settings.MaxRetries, token).ConfigureAwait(false);
                         var pmd5 = needPartMd5 ? MD5.HashData(buffer.AsSpan(0, length)) : null;
                         if (pmd5 is not null) partMd5[i] = pmd5;
-                        await Retry.RunAsync(() => { if (countOnWrite) RetryReset(); return writer.WritePartAsync(i + 1, offset, buffer.AsMemory(0, length), pmd5, countOnWrite ? onWrite : null, token); }, settings.MaxRetries, token).ConfigureAwait(false);
+                        await Retry.RunAsync(() => { if (countOnWrite) RetryReset(); return writer.WritePartAsync(i + 1, offset, buffer.AsMemory(0, length), pmd5, countOnWrite ? onBytes : null, token); }, settings.MaxRetries, token).ConfigureAwait(false);
                         // This tops progress up to exactly length when the callbacks reported
                         // fewer bytes, or none at all.
                         var extra = length - Interlocked.Read(ref reported);
@@ -453,8 +453,8 @@ public sealed class TransferEngine(MemoryBudget budget)
             {
                 // A multi-part source ETag can be recomputed only when our part layout matches the
                 // source's.
-                var layoutKnown = source.PartSize == partSize && source.PartCount == partCount;
-                if (layoutKnown)
+                var layoutMatches = source.PartSize == partSize && source.PartCount == partCount;
+                if (layoutMatches)
                 {
                     if (Hashes.ExpectedS3ETag(partMd5) == source.ETag)
                         ok.Add(Loc.Get("verify_src_multipart_ok"));

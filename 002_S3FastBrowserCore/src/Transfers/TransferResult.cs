@@ -1,8 +1,3 @@
-using System.Buffers;
-using System.Security.Cryptography;
-using System.Threading.Channels;
-using S3FastBrowser.Core.Models;
-
 namespace S3FastBrowser.Core.Transfers;
 
 /// <summary>

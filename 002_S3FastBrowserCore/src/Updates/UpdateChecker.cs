@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using S3FastBrowser.Core.Localization;
-using static S3FastBrowser.Core.Localization.Loc;
 
 namespace S3FastBrowser.Core.Updates;
 

@@ -53,12 +53,12 @@ public static class ProxyConfig
     {
         System.Net.IWebProxy proxy = Build(settings);
         // GetProxy returning the target itself means the request goes direct.
-        if (proxy.IsBypassed(target) || proxy.GetProxy(target) is not { } pu || pu == target) return null;
-        System.Net.NetworkCredential? credential = proxy.Credentials?.GetCredential(pu, "Basic");
+        if (proxy.IsBypassed(target) || proxy.GetProxy(target) is not { } proxyUri || proxyUri == target) return null;
+        System.Net.NetworkCredential? credential = proxy.Credentials?.GetCredential(proxyUri, "Basic");
         string? user = string.IsNullOrEmpty(credential?.UserName) ? null : credential!.UserName;
         // Only host and port are passed on; the proxy URL's scheme is dropped, and a password is
         // sent only with a user name.
-        return new Query.QueryProxy($"{pu.Host}:{pu.Port}", user, user is null ? null : credential!.Password);
+        return new Query.QueryProxy($"{proxyUri.Host}:{proxyUri.Port}", user, user is null ? null : credential!.Password);
     }
 
     private static string WildcardToRegex(string pattern) =>
